@@ -40,7 +40,7 @@ namespace Garrovia.Rdm.Sql
             myHandle = InvalidHandle;
             RsqlAllocConn ();
             RsqlErrorCode retCode = RsqlConnect ();
-            if (retCode != RsqlErrorCode.errNONE) {
+            if (retCode != RsqlErrorCode.errSUCCESS) {
                 RsqlFreeConn ();
                 myHandle = InvalidHandle;
                 throw new RdmException(retCode, "rsqlConnect");

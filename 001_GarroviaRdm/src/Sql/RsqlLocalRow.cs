@@ -38,9 +38,9 @@ namespace Garrovia.Rdm.Sql
 				// First call passes no buffer, so the engine only reports the length. Column
 				// numbers are 1-based at the native level, hence col + 1; this applies to every
 				// native call in this class.
-				rc = NativeMethods.rsqlGetColumnString(new IntPtr(Statement.Handle), (ushort)(col + 1), IntPtr.Zero, out length);
+				rc = NativeMethods.rsqlGetColumnString(new IntPtr((long)Statement.Handle), (ushort)(col + 1), IntPtr.Zero, out length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnString");
 			}
@@ -54,9 +54,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnString(new IntPtr(Statement.Handle), (ushort)(col + 1), data, ref length);
+				rc = NativeMethods.rsqlGetColumnString(new IntPtr((long)Statement.Handle), (ushort)(col + 1), data, ref length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnString");
 			}
@@ -73,9 +73,9 @@ namespace Garrovia.Rdm.Sql
 			lock (Statement.Rsql)
 			{
 				// Same two-pass read as createStringColumn, using the wide-character native entry.
-				rc = NativeMethods.rsqlGetColumnWString(new IntPtr(Statement.Handle), (ushort)(col + 1), IntPtr.Zero, out length);
+				rc = NativeMethods.rsqlGetColumnWString(new IntPtr((long)Statement.Handle), (ushort)(col + 1), IntPtr.Zero, out length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnWString");
 			}
@@ -87,9 +87,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnWString(new IntPtr(Statement.Handle), (ushort)(col + 1), data, ref length);
+				rc = NativeMethods.rsqlGetColumnWString(new IntPtr((long)Statement.Handle), (ushort)(col + 1), data, ref length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnWString");
 			}
@@ -107,9 +107,9 @@ namespace Garrovia.Rdm.Sql
 				// With a null buffer the engine reports the byte count. Binary data has no
 				// terminator, so the array is exactly that size and an empty value gives a
 				// zero-length array.
-				rc = NativeMethods.rsqlGetColumnBinary(new IntPtr(Statement.Handle), (ushort)(col + 1), null, ref length);
+				rc = NativeMethods.rsqlGetColumnBinary(new IntPtr((long)Statement.Handle), (ushort)(col + 1), null, ref length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnBinary");
 			}
@@ -118,9 +118,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnBinary(new IntPtr(Statement.Handle), (ushort)(col + 1), data, ref length);
+				rc = NativeMethods.rsqlGetColumnBinary(new IntPtr((long)Statement.Handle), (ushort)(col + 1), data, ref length);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnBinary");
 			}
@@ -138,9 +138,9 @@ namespace Garrovia.Rdm.Sql
 			{
 				// Booleans are read as an 8-bit integer: zero means false and any other value
 				// means true.
-				rc = NativeMethods.rsqlGetColumnInt8(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnInt8(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnInt8");
 			}
@@ -156,9 +156,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnInt8(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnInt8(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnInt8");
 			}
@@ -174,9 +174,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnInt16(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnInt16(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnInt16");
 			}
@@ -191,9 +191,9 @@ namespace Garrovia.Rdm.Sql
 			RsqlErrorCode rc;
 
 			lock (Statement.Rsql) {
-				rc = NativeMethods.rsqlGetColumnInt32(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnInt32(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnInt32");
 			}
@@ -209,9 +209,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnInt64(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnInt64(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnInt64");
 			}
@@ -228,9 +228,9 @@ namespace Garrovia.Rdm.Sql
 			lock (Statement.Rsql) {
 				// REAL is read as a single-precision float, while FLOAT and DOUBLE below are both
 				// read as double precision.
-				rc = NativeMethods.rsqlGetColumnFloat(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnFloat(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnFloat");
 			}
@@ -246,9 +246,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnDouble(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnDouble(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnDouble");
 			}
@@ -264,9 +264,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnDouble(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnDouble(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnDouble");
 			}
@@ -282,9 +282,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnDate(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnDate(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnDate");
 			}
@@ -302,9 +302,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnTime(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnTime(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnTime");
 			}
@@ -320,9 +320,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnTimestamp(new IntPtr(Statement.Handle), (ushort)(col + 1), out data);
+				rc = NativeMethods.rsqlGetColumnTimestamp(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnTimestamp");
 			}
@@ -339,9 +339,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnGuid(new IntPtr(Statement.Handle), (ushort)(col + 1), tData);
+				rc = NativeMethods.rsqlGetColumnGuid(new IntPtr((long)Statement.Handle), (ushort)(col + 1), tData);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnGuid");
 			}
@@ -376,9 +376,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnDecimal(new IntPtr(Statement.Handle), (ushort)(col + 1), data);
+				rc = NativeMethods.rsqlGetColumnDecimal(new IntPtr((long)Statement.Handle), (ushort)(col + 1), data);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnDecimal");
 			}
@@ -394,9 +394,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnType(new IntPtr(Statement.Handle), (ushort)(col + 1), out type);
+				rc = NativeMethods.rsqlGetColumnType(new IntPtr((long)Statement.Handle), (ushort)(col + 1), out type);
 			}
-			if (rc != RsqlErrorCode.errNONE)
+			if (rc != RsqlErrorCode.errSUCCESS)
 			{
 				throw new RdmException(rc, "rsqlGetColumnType");
 			}
@@ -508,9 +508,9 @@ namespace Garrovia.Rdm.Sql
 				// The column count is only used on errNONE or errTRUNCATE. errNOMOREDATA ends the
 				// rows without an exception, and the caller gets the code back to see which case
 				// happened.
-				rc = NativeMethods.rsqlFetch(new IntPtr(Statement.Handle), IntPtr.Zero, out nCols);
+				rc = NativeMethods.rsqlFetch(new IntPtr((long)Statement.Handle), IntPtr.Zero, out nCols);
 			}
-			if (rc == RsqlErrorCode.errNONE || rc == RsqlErrorCode.errTRUNCATE)
+			if (rc == RsqlErrorCode.errSUCCESS || rc == RsqlErrorCode.errTRUNCATE)
 			{
 				for (ushort col = 0; col < nCols; col++)
 				{
@@ -533,9 +533,9 @@ namespace Garrovia.Rdm.Sql
 			{
 				// On return, length holds the number of bytes the engine actually wrote.
 				// errNOMOREDATA is a normal end of data, not an error.
-				rc = NativeMethods.rsqlGetColumnBlob(new IntPtr(Statement.Handle), column, offset, data, ref length);
+				rc = NativeMethods.rsqlGetColumnBlob(new IntPtr((long)Statement.Handle), column, offset, data, ref length);
 			}
-			if (rc != RsqlErrorCode.errNONE && rc != RsqlErrorCode.errNOMOREDATA)
+			if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
 			{
 				throw new RdmException(rc, "rsqlGetColumnBlob");
 			}
@@ -554,9 +554,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnClob(new IntPtr(Statement.Handle), column, offset, buff, ref length2);
+				rc = NativeMethods.rsqlGetColumnClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref length2);
 			}
-			if (rc != RsqlErrorCode.errNONE && rc != RsqlErrorCode.errNOMOREDATA)
+			if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
 			{
 				throw new RdmException(rc, "rsqlGetColumnClob");
 			}
@@ -579,9 +579,9 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnWClob(new IntPtr(Statement.Handle), column, offset, buff, ref length2);
+				rc = NativeMethods.rsqlGetColumnWClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref length2);
 			}
-			if (rc != RsqlErrorCode.errNONE && rc != RsqlErrorCode.errNOMOREDATA)
+			if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
 			{
 				throw new RdmException(rc, "rsqlGetColumnWClob");
 			}

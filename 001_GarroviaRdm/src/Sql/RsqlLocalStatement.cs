@@ -77,7 +77,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAllocStmtEx((IntPtr)Rsql.Handle, (short)(deferBlobs ? 1 : 0), ref intHandle);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAllocStmtEx");
 
 	  Handle = (ulong)intHandle;
@@ -90,7 +90,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlCloseStmt((IntPtr)Handle);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlCloseStmt");
     }
 
@@ -106,7 +106,7 @@ namespace Garrovia.Rdm.Sql
         rc = NativeMethods.rsqlFreeStmt((IntPtr)Handle);
       }
       Handle = 0;
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlFreeStmt");
     }
 
@@ -124,7 +124,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlPrepareEx((IntPtr)Handle, sqlCommand, ref type, ref paramCount, ref colCount);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlPrepare");
 
       StatementType = type;
@@ -144,7 +144,7 @@ namespace Garrovia.Rdm.Sql
       }
       // A truncation result is treated as success here, so the counts are still recorded when some
       // data was cut short.
-      if (rc != RsqlErrorCode.errTRUNCATE && rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errTRUNCATE && rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlExecDirect");
 
       StatementType = type;
@@ -161,7 +161,7 @@ namespace Garrovia.Rdm.Sql
       }
       // A need-data result is returned to the caller rather than thrown, because it signals that
       // deferred blob or clob data must now be supplied through RsqlParamData and RsqlPutData.
-      if (rc != RsqlErrorCode.errTRUNCATE && rc != RsqlErrorCode.errOK && rc != RsqlErrorCode.errNEEDDATA)
+      if (rc != RsqlErrorCode.errTRUNCATE && rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNEEDDATA)
         throw new RdmException(rc, "rsqlExecute");
       return rc;
     }
@@ -174,7 +174,7 @@ namespace Garrovia.Rdm.Sql
         rc = NativeMethods.rsqlMoreResults((IntPtr)Handle);
       }
       // No-more-data is a normal end of the result sets and is returned for the caller to test.
-      if (rc != RsqlErrorCode.errOK && rc != RsqlErrorCode.errNOMOREDATA)
+      if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
         throw new RdmException(rc, "rsqlMoreResults");
       return rc;
     }
@@ -188,7 +188,7 @@ namespace Garrovia.Rdm.Sql
         // parameterNumber.
         rc = NativeMethods.rsqlAssignNullParam((IntPtr)Handle, parameter.ParameterName, 0);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignNullParam");
     }
 
@@ -200,7 +200,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignStringParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, value, 0);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignStringParam");
     }
 
@@ -212,7 +212,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignWStringParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, value, 0);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignWStringParam");
     }
 
@@ -226,7 +226,7 @@ namespace Garrovia.Rdm.Sql
         // native call is reached.
         rc = NativeMethods.rsqlAssignBinaryParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, value, value.Length);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignBinaryParam");
     }
 
@@ -237,7 +237,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignInt8Param((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsSByte());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignInt8Param");
     }
 
@@ -248,7 +248,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignInt16Param((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsInt16());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignInt16Param");
     }
 
@@ -259,7 +259,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignInt32Param((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsInt32());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignInt32Param");
     }
 
@@ -270,7 +270,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignInt64Param((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsInt64());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignInt64Param");
     }
 
@@ -281,7 +281,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignFloatParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsSingle());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignFloatParam");
     }
     protected override void RsqlAssignDoubleParam(ushort parameterNumber, RsqlParameter parameter)
@@ -291,7 +291,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignDoubleParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsDouble());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignDoubleParam");
     }
 
@@ -302,7 +302,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignDateParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsDate());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignDateParam");
     }
 
@@ -313,7 +313,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignTimeParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsTime());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignTimeParam");
     }
 
@@ -324,7 +324,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignTimestampParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, parameter.AsTimestamp());
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignTimestampParam");
     }
 
@@ -338,7 +338,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignGuidParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, value);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignGuidParam");
     }
 
@@ -350,7 +350,7 @@ namespace Garrovia.Rdm.Sql
         // The decimal is sent as BCD produced by DecimalConverter rather than as a .NET decimal.
         rc = NativeMethods.rsqlAssignDecimalParam((IntPtr)Handle, parameter.ParameterName, parameterNumber, Garrovia.Rdm.Util.DecimalConverter.DecimalToBcd(parameter.AsDecimal()));
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignDecimalParam");
     }
 
@@ -363,7 +363,7 @@ namespace Garrovia.Rdm.Sql
         // after Execute returns need-data.
         rc = NativeMethods.rsqlAssignBlobParam((IntPtr)Handle, parameter.ParameterName, parameterNumber);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignBlobParam");
     }
 
@@ -374,7 +374,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlAssignClobParam((IntPtr)Handle, parameter.ParameterName, parameterNumber);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignClobParam");
     }
 
@@ -388,7 +388,7 @@ namespace Garrovia.Rdm.Sql
       }
       // Need-data means another deferred parameter is waiting, and NextParameter then names it for
       // the next RsqlPutData.
-      if (rc != RsqlErrorCode.errOK && rc != RsqlErrorCode.errNEEDDATA)
+      if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNEEDDATA)
         throw new RdmException(rc, "rsqlParamData");
 
       NextParameter = parameterNum;
@@ -402,7 +402,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlPutData((IntPtr)Handle, data, (uint)data.Length);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlPutData");
     }
 
@@ -414,7 +414,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlGetRowCount((IntPtr)Handle, ref numRows);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlGetRowCount");
 
       RowCount = numRows;
@@ -441,7 +441,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlGetCursorName((IntPtr)Handle, s, (ushort)s.Capacity, IntPtr.Zero);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlGetCursorName");
 
       return s.ToString();
@@ -454,7 +454,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlSetCursorName((IntPtr)Handle, cursorName);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlSetCursorName");
     }
 
@@ -468,7 +468,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlGetErrorInfo((IntPtr)Handle, s, (short)s.Capacity);
       }
-      if (rc != RsqlErrorCode.errOK)
+      if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlGetErrorInfo");
 
       return s.ToString();

@@ -287,7 +287,7 @@ namespace Garrovia.Rdm.Sql {
             (Int16)ColumnNumber, System.IntPtr.Zero, 0, out nameLen, 
             System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero);
       }
-      if (status != RsqlErrorCode.RSQL_OK) {
+      if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
       }
       // Capacity is nameLen + 1, which leaves room for a terminating character after the name.
@@ -317,7 +317,7 @@ namespace Garrovia.Rdm.Sql {
             (System.Int16)this.ColumnNumber,
             System.IntPtr.Zero, 0, out dbLen, System.IntPtr.Zero, 0, out tableLen);
       }
-      if (status != RsqlErrorCode.RSQL_OK) {
+      if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
       }
 
@@ -330,7 +330,7 @@ namespace Garrovia.Rdm.Sql {
             db, (ushort)(dbLen + 1), System.IntPtr.Zero, 
             table, (ushort)(tableLen + 1), System.IntPtr.Zero);
       }
-      if (status != RsqlErrorCode.RSQL_OK) {
+      if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetTableName");
       }
 

@@ -32,7 +32,7 @@ namespace Garrovia.Rdm.Sql
 					this.rpc.Flush();
 
 					e = this.rpc.ReadErrorCode();
-					if(e != RsqlErrorCode.errNOERROR)
+					if(e != RsqlErrorCode.errSUCCESS)
 						throw new RdmException(e, "rsqlGetColDescr");
 
 					// Fields must be read in exactly the order the server writes them.
@@ -65,7 +65,7 @@ namespace Garrovia.Rdm.Sql
 					this.rpc.Flush();
 
 					e = this.rpc.ReadErrorCode();
-					if (e != RsqlErrorCode.errNOERROR)
+					if (e != RsqlErrorCode.errSUCCESS)
 						throw new RdmException(e, "rsqlGetTableName");
 
 					this.DatabaseName = this.rpc.ReadString();
