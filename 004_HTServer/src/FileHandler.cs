@@ -7,7 +7,7 @@ using Logging;
 
 namespace HTServer
 {
-	public class FileHandler
+	public class FileHandler : IFileHandler
 	{
 		private string FileName;
 		private IFileParser Parser;

@@ -50,8 +50,8 @@ namespace HTServer
                 ordre.OrdreNr += 10000000;
                 string invoiceId = cols[8];
                 double salesAmount = double.Parse(cols[10], CultureInfo.CreateSpecificCulture("nb-NO"));
-                string currencyId = cols[12];
-                // Column 11 is the date and column 12 is the currency. The date is read with
+                string currencyId = cols[13];
+                // Column 11 is the date and column 13 is the currency. The date is read with
                 // Norwegian culture.
                 DateTime invoiceDate = DateTime.Parse(cols[11], CultureInfo.CreateSpecificCulture("nb-NO"));
                 // The amount and date are turned into text using the server's current culture.

@@ -93,12 +93,11 @@ namespace HTServer
         }
 
         /// <summary>
-        /// The parsed date goes into a local object and is not stored on import.
+        /// The message date becomes the import's date and time.
         /// </summary>
         private void ParseMessageInfo(XmlNode messageInfo, ref HtermImport import)
         {
-            HtermImport temp = new HtermImport();
-            DateTime.TryParseExact(messageInfo.Attributes["MessageDate"].Value, "yyyy-MM-ddTHH\\:mm\\:ss", null, DateTimeStyles.None, out temp.DatoOgTid);
+            DateTime.TryParseExact(messageInfo.Attributes["MessageDate"].Value, "yyyy-MM-ddTHH\\:mm\\:ss", null, DateTimeStyles.None, out import.DatoOgTid);
         }
 
         private void ParseOrderHead(XmlNode orderHead, ref HtermOrdre ordre)

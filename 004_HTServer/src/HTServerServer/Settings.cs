@@ -76,8 +76,8 @@ namespace HTServerServer
                 // TryParse writes 0 into the field when parsing fails, so the preset 21 does not
                 // survive a bad value.
                 int.TryParse(serviceKey.GetValue("FtpUploadPort", "21").ToString(), out FTP_UPLOAD_PORT);
-                FTP_UPLOAD_REMOTEDIR = (string)serviceKey.GetValue("FtpUploadRemoteDir", ".");
-                FTP_UPLOAD_FILENAME = (string)serviceKey.GetValue("FtpUploadFileName", "htermdata.dat");
+                FTP_UPLOAD_REMOTEDIR = (string)serviceKey.GetValue("FtpUploadRemotePath", ".");
+                FTP_UPLOAD_FILENAME = (string)serviceKey.GetValue("FtpUploadFilename", "htermdata.dat");
                 FTP_UPLOAD_USERNAME = (string)serviceKey.GetValue("FtpUploadUsername", "");
                 FTP_UPLOAD_PASSWORD = (string)serviceKey.GetValue("FtpUploadPassword", "");
                 FTP_DOWNLOAD_HOST = (string)serviceKey.GetValue("FtpDownloadHost", "");
@@ -91,7 +91,7 @@ namespace HTServerServer
                 HTTP_WATCHER_URL = (string)serviceKey.GetValue("HttpWatcherUrl", "");
                 HTTP_WATHCER_INTERVAL = 10000;
                 // A non-numeric interval also leaves 0 here, not 10000.
-                int.TryParse(serviceKey.GetValue("HttpWathcerInterval", "10000").ToString(), out HTTP_WATHCER_INTERVAL);
+                int.TryParse(serviceKey.GetValue("HttpWatcherInterval", "10000").ToString(), out HTTP_WATHCER_INTERVAL);
                 HENTEORDRE_NR = 0;
                 int.TryParse(serviceKey.GetValue("PickupOrderNumber", "0").ToString(), out HENTEORDRE_NR);
                 LOG_PATH = (string)serviceKey.GetValue("LogPath", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"HTServer\\Logs"));
@@ -120,8 +120,7 @@ namespace HTServerServer
                 {
                     INPUT_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\In");
                 }
-                // The tmp directory resolves to the same folder as the input directory.
-                TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\In");
+                TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\Tmp");
                 if (TMP_DIRECTORY.Length == 0)
                 {
                     TMP_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HTServer\\Tmp");
