@@ -219,7 +219,7 @@ namespace Garrovia.Rdm {
 		}
 
 		protected override void Dispose(bool disposing) {
-			if (Statement != null) {
+			if (disposing && Statement != null) {
 				Statement.Dispose();
 			}
 		}
