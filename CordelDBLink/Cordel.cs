@@ -173,16 +173,12 @@ namespace CordelDBLink
             {
                 for (int i = 0; i < namesAndValues.Length; i += 2)
                 {
-                    var name = (string)namesAndValues[i];
                     var value = namesAndValues[i + 1];
                     if (value == null || (value is DateTime && (DateTime)value == DateTime.MinValue))
                     {
-                        command.Parameters.Add(name, RdmType.String).Value = DBNull.Value;
+                        value = DBNull.Value;
                     }
-                    else
-                    {
-                        command.Parameters.Add(name, value);
-                    }
+                    command.Parameters.Add((string)namesAndValues[i], value);
                 }
                 command.ExecuteNonQuery();
             }

@@ -1,4 +1,4 @@
--- The Cordel tables that HTServer writes, in their plainest form. One statement per ";".
+-- The Cordel tables that HTServer writes, in their plainest form, one statement each.
 create table htermimport (
     importnr integer primary key,
     idkode integer,
