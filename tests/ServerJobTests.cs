@@ -188,7 +188,7 @@ namespace HTServer.Tests
         [Fact]
         public void FtpUploadTakesAFreeNameAndKeepsWhatCouldNotBeSent()
         {
-            var ftp = Host.Ftp("ht", "secret");
+            using (var ftp = Host.Ftp("ht", "secret"))
             using (var server = new RunningServer(c =>
             {
                 c.UseFtpUpload = true; c.FtpUploadHost = "127.0.0.1"; c.FtpUploadPort = ftp.Port.ToString();
