@@ -1,17 +1,13 @@
 using System.ComponentModel;
 using System.ServiceProcess;
-using System.Threading;
-using Microsoft.Win32;
-using System.Net.Sockets;
-using Logging;
-using CordelDBLink;
+using HTServerServer;
 
 namespace HTServer
 {
     public class HTServerService : ServiceBase
     {
         private System.ComponentModel.IContainer components = null;
-        private readonly HTServerServer.Server server = new HTServerServer.Server();
+        private readonly Server server = new Server();
 
         protected override void Dispose(bool disposing)
         {
