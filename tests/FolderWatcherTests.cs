@@ -58,7 +58,9 @@ namespace HTServer.Tests
                 "MessageDate=\"2024-03-05T10:00:00\"/><Order><OrderHead CustomerNumber=\"7\" CustomerOrderReference=\"REF-VVS\"/>" +
                 "<OrderLine ArticleNumber=\"V-VVS\" Quantity=\"3\" Discount=\"15\"/></Order></Orders>");
             Drop("tmc.txt", "1234;Prosjekt;12;Ola;05.03.2024;7.5;Tekst;T;0;V-TMC\n");
-            Drop("gbao.txt", Line(20, 0, "GBAO10", 1, "77", 2, "7", 7, "REF-GB", 16, "V-GBAO", 18, "2.5", 19, "100") + "\n");
+            Drop("gbao.txt", Line(20, 0, "GBAO10", 1, "77", 2, "7", 7, "REF-GB", 16, "V-GBAO", 18, "2.5", 19, "100") + "\n" +
+                Line(20, 0, "GBAO10", 1, "78", 2, "7", 16, "12345678901", 18, "1", 19, "5") + "\n");
+            Drop("crlf.txt", RunningServer.Gof(81, "V-CRLF").Replace("\n", "\r\n"));
 
             Saved("select count(*) from htermitem where varenr = 'V-GOF' and kundelinjeref = 'O80:J7'");
             Saved("select count(*) from htermitem where varenr = 'V-VVS' and rabattfaktor between 0.849 and 0.851");
@@ -66,6 +68,15 @@ namespace HTServer.Tests
             Saved("select count(*) from htermitem where varenr = 'V-TMC' and posttype = 1");
             Saved("select count(*) from htermordre o join htermitem i on i.importnr = o.importnr " +
                 "where i.varenr = 'V-GBAO' and o.ordrenr = 77 and o.type = 2");
+            Saved("select count(*) from htermitem where varenr = '12345678901' and posttype = " + CordelDBLink.HtermItem.PT_VARE);
+            Saved("select count(*) from htermitem where varenr = 'V-CRLF' and kundelinjeref = 'O81:J7'");
+        }
+
+        [Fact]
+        public void VvsXmlFormatCheckRejectsOtherXml()
+        {
+            foreach (var xml in new[] { "<?xml version=\"1.0\"?>\n<Invoice/>", "<?xml version=\"1.0\"?>\n<Orders><MessageInfo MessageVersion=\"1.1\"/></Orders>" })
+                Assert.False(new FileParserVvsXml().CheckFormat(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml)))));
         }
 
         [Fact]

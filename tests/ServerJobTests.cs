@@ -80,19 +80,22 @@ namespace HTServer.Tests
                 Assert.True(DateTime.Now < end, "timed out");
         }
 
-        /// <summary>A terminal's upload in KlientHandler's protocol; returns once the server has handled it.</summary>
-        public void Upload(string data)
+        /// <summary>A terminal's upload of packages on one connection in KlientHandler's protocol; returns once the server has handled them.</summary>
+        public void Upload(params string[] packages)
         {
-            var bytes = Encoding.UTF8.GetBytes(data);
             using (var client = new TcpClient("127.0.0.1", Port))
             {
                 var stream = client.GetStream();
                 var writer = new BinaryWriter(stream);
                 writer.Write("CmdKobletil");
                 Assert.Equal("CmdOK", new BinaryReader(stream).ReadString());
-                writer.Write("CmdSendPakkseddel");
-                writer.Write(bytes.Length.ToString());
-                writer.Write(bytes);
+                foreach (var bytes in packages.Select(Encoding.UTF8.GetBytes))
+                {
+                    writer.Write("CmdSendPakkseddel");
+                    writer.Write(bytes.Length.ToString());
+                    writer.Write(bytes);
+                }
+                writer.Write("CmdKoblefra");
                 writer.Flush();
                 while (stream.Read(new byte[16], 0, 16) > 0) { }
             }
@@ -144,6 +147,35 @@ namespace HTServer.Tests
                     Assert.Equal(2, server.Count("select count(*) from htermitem where varenr in ('V-TCP2', 'V-TCP3')"));
                     Assert.Empty(Directory.GetFiles(Path.Combine(RunningServer.Data, "In")));
                 }
+            }
+        }
+
+        [Fact]
+        public void PackagesSentBackToBackOnOneConnectionAreAllSavedAndABadLengthEndsOnlyItsConnection()
+        {
+            using (var server = new RunningServer(c => { }))
+            {
+                RunningServer.Wait(() => server.Log.Contains("Tcp-listener startet"));
+                using (var client = new TcpClient("127.0.0.1", server.Port))
+                {
+                    var writer = new BinaryWriter(client.GetStream());
+                    writer.Write("CmdKobletil");
+                    writer.Write("CmdSendPakkseddel");
+                    writer.Write("mange");
+                    while (client.GetStream().Read(new byte[16], 0, 16) > 0) { }
+                }
+                server.Upload(RunningServer.Gof(58, "V-ONE1"), RunningServer.Gof(59, "V-ONE2"));
+                Assert.Equal(2, server.Count("select count(*) from htermitem where varenr in ('V-ONE1', 'V-ONE2')"));
+            }
+        }
+
+        [Fact]
+        public void AFileThatFailsOnTheWorkerThreadIsLoggedAndLeftInPlace()
+        {
+            using (var server = new RunningServer(c => c.UseFolderWatcher = true, folder => File.WriteAllText(Path.Combine(folder, "short.txt"), "0000\n")))
+            {
+                RunningServer.Wait(() => server.Log.Contains("Exception ved lagring av fil"));
+                Assert.True(File.Exists(Path.Combine(server.WatchFolder, "short.txt")));
             }
         }
 

@@ -42,8 +42,8 @@ namespace HTServer
 			HtermImport import;
 			Dictionary<HtermOrdre, List<HtermItem>> ordrer;
 
-			// Only parse data errors are caught; any other exception, including a failed save,
-			// leaves the file in place.
+			// Parse data errors move the file to the error folder; any other exception, including a
+			// failed save, is logged and leaves the file in place.
 			try
 			{
 				using(Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read))
@@ -76,6 +76,10 @@ namespace HTServer
 						Settings.logger.Write("Exception ved kopiering av feilfil: " + ex2.Message, Logger.LogLevelError);
 					}
 				}
+			}
+			catch(Exception ex)
+			{
+				Settings.logger.Write("Exception ved lagring av fil: " + ex.Message, Logger.LogLevelError);
 			}
 		}
 	}

@@ -62,8 +62,12 @@ namespace HTServer
 			fs.Position = 0;
 			StreamReader sr = new StreamReader(fs);
 			
-			// ReadLine returns null for an empty file, and Contains then throws.
+			// ReadLine returns null for an empty file, which has no format.
 			string firstLine = sr.ReadLine();
+			if(firstLine == null)
+			{
+				return fileFormat;
+			}
 
 			if(firstLine.Contains("xml"))
 			{

@@ -70,7 +70,7 @@ namespace HTServer
 						item.PostType = HtermItem.PT_VARE;
 					}
 				} 
-				catch(FormatException) 
+				catch(Exception e) when (e is FormatException || e is OverflowException)
 				{
 					item.PostType = HtermItem.PT_VARE;
 				}

@@ -33,7 +33,7 @@ namespace HTServer
         {
             stream.Position = 0;
             StreamReader sr = new StreamReader(stream);
-            string[] lines = sr.ReadToEnd().Split('\n');
+            string[] lines = sr.ReadToEnd().Replace("\r\n", "\n").Split('\n');
             // Split never returns an empty array, so the length test never fires. An empty or
             // non-numeric first line makes int.Parse throw a FormatException instead of
             // FileParserDataException.

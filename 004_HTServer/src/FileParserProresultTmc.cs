@@ -95,7 +95,7 @@ namespace HTServer
             sr.BaseStream.Position = 0;
             sr.DiscardBufferedData();
             bool success = false;
-            string firstLine = sr.ReadLine();
+            string firstLine = sr.ReadLine() ?? "";
             string[] separator = { ";" };
             // Only the column count is checked. Any first line with exactly 10 fields (nine
             // semicolons) is accepted.

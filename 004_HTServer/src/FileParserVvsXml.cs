@@ -75,8 +75,8 @@ namespace HTServer
                 if (list.Count == 1)
                 {
                     double messageVersion = 0;
-                    // An unparseable version leaves 0 and is rejected. A missing attribute throws
-                    // NullReferenceException, which this catch does not handle.
+                    // An unparseable version leaves 0 and is rejected, and so does a missing
+                    // attribute or Orders root, through the NullReferenceException it throws.
                     double.TryParse(list[0].Attributes["MessageVersion"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out messageVersion);
                     if (messageVersion >= 1.1 && list[0].Attributes["MessageStatus"].Value == "P" && list[0].Attributes["MessageType"].Value == "ORDERS")
                     {
@@ -84,7 +84,7 @@ namespace HTServer
                     }
                 }
             }
-            catch (XmlException)
+            catch (Exception e) when (e is XmlException || e is NullReferenceException)
             {
                 HTServerServer.Settings.logger.Write("FileParserVvsXml: Ikke gyldig format", Logging.Logger.LogLevelDebug);
             }

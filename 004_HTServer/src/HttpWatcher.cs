@@ -48,11 +48,17 @@ namespace HTServer
                         }
                     }
                 }
-                IntervalTimer.Change(0, Interval);
             }
-            catch
+            catch (Exception ex)
             {
+                Settings.logger.Write("HttpWatcher: Exception ved lesing av eksisterende filer: " + ex.Message, Logger.LogLevelError);
             }
+            IntervalTimer.Change(0, Interval);
+        }
+
+        public void StopWatcher()
+        {
+            IntervalTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         private void ProcessUrl(object state)
@@ -63,8 +69,8 @@ namespace HTServer
                 //Denne metoden returnerer ingenting hvis det ikke er noen fil å laste ned
                 string fileName = Path.Combine(DownloadDir, Path.GetRandomFileName());
 
-                WebClient webClient = new WebClient();
-                webClient.DownloadFile(Url, fileName);
+                using (WebClient webClient = new WebClient())
+                    webClient.DownloadFile(Url, fileName);
 
                 //Savn som det er lagret en tom fil, skal filen slettes med en gang
                 FileInfo fileInfo = new FileInfo(fileName);

@@ -20,6 +20,7 @@ namespace HTServer
         string ID = "";
         int bufferSize=0;
         CordelSaver Saver = new CordelSaver();
+        static readonly object loc = new object(); //Felles for alle terminaler, så bare én lagrer om gangen
 
         //Lagringsbuffer
         byte[] buffer;
@@ -93,6 +94,7 @@ namespace HTServer
                                 {
                                     //Ta i mot data og lagre til fil
                                     DataLengde = int.Parse(Lesere.ReadString());
+                                    TotalBytesLest = 0;
                                     stopDataOverforing = false;
                                     Motta_Pakkseddel();
                                 }
@@ -113,6 +115,10 @@ namespace HTServer
                 }
                 catch (EndOfStreamException)
                 {
+                }
+                catch (FormatException e)
+                {
+                    Settings.logger.Write("KlientHandler: FormatException: " + e.Message, Logger.LogLevelDebug);
                 }
                 catch (SocketException e)
                 {
@@ -135,38 +141,33 @@ namespace HTServer
 
         private void Motta_Pakkseddel()
         {
-            object loc = new object();
-
-            using (NetworkStream nstream = klient.GetStream())
-            using (BufferedStream bstream = new BufferedStream(nstream))
+            //Strømmen lukkes ikke her: tilkoblingen bærer flere kommandoer etter pakkseddelen
+            NetworkStream nstream = klient.GetStream();
+            Settings.logger.Write("KlientHandler: Mottar data.....", Logger.LogLevelDebug);
+            using (MemoryStream dataStream = new MemoryStream())
             {
-                Settings.logger.Write("KlientHandler: Mottar data.....", Logger.LogLevelDebug);
-                using (MemoryStream dataStream = new MemoryStream())
+                while (TotalBytesLest < DataLengde && !stopDataOverforing)
                 {
-                    while (TotalBytesLest < DataLengde && !stopDataOverforing)
-                    {
-                        BytesLest = bstream.Read(buffer, 0, buffer.Length);
-                        if (BytesLest == 0)
-                            break;
-                        dataStream.Write(buffer, 0, BytesLest);
-                        TotalBytesLest = TotalBytesLest + BytesLest;
-                    }
-
-                    //Hvis man kom ut av while, med intakt data.. Lagre...
-                    if (TotalBytesLest == DataLengde)
-                    {
-                        //Lessync
-                        lock (loc)
-                        {
-                            SaveImportData(dataStream,ID);
-                        }
-                    }
-                    else
-                    {
-                        Settings.logger.Write("KlientHandler: FERDIG_ERROR... Feil :" + BytesLest.ToString(), Logger.LogLevelDebug);
-                    }
+                    BytesLest = nstream.Read(buffer, 0, Math.Min(buffer.Length, DataLengde - TotalBytesLest));
+                    if (BytesLest == 0)
+                        break;
+                    dataStream.Write(buffer, 0, BytesLest);
+                    TotalBytesLest = TotalBytesLest + BytesLest;
                 }
 
+                //Hvis man kom ut av while, med intakt data.. Lagre...
+                if (TotalBytesLest == DataLengde)
+                {
+                    //Lessync
+                    lock (loc)
+                    {
+                        SaveImportData(dataStream,ID);
+                    }
+                }
+                else
+                {
+                    Settings.logger.Write("KlientHandler: FERDIG_ERROR... Feil :" + BytesLest.ToString(), Logger.LogLevelDebug);
+                }
             }
         }
 
@@ -278,11 +279,13 @@ namespace HTServer
                 FtpWebRequest listFilesRequest = (FtpWebRequest)WebRequest.Create(Settings.GetFtpUploadUri());
                 listFilesRequest.Method = WebRequestMethods.Ftp.ListDirectory;  // "NLST";      // NLST eller LIST
 
-                FtpWebResponse response = (FtpWebResponse)listFilesRequest.GetResponse();
-
-                Stream responseStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(responseStream);
-                string[] names = sr.ReadToEnd().Split('\n');
+                string[] names;
+                using (FtpWebResponse response = (FtpWebResponse)listFilesRequest.GetResponse())
+                using (Stream responseStream = response.GetResponseStream())
+                using (StreamReader sr = new StreamReader(responseStream))
+                {
+                    names = sr.ReadToEnd().Split('\n');
+                }
 
                 int fileExistCount = 0;
                 string fileName = Settings.GetFtpUploadFileName();

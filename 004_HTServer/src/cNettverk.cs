@@ -105,8 +105,7 @@ namespace HTServer
             if (nyClient != null)
             {
                 // Gives each client a unique number, so a handler name looks like "PAKKSEDDEL3".
-                Interlocked.Increment(ref KlientNr);
-                new KlientHandler(nyClient, "PAKKSEDDEL" + KlientNr.ToString(), Settings.CORDEL_PATH,
+                new KlientHandler(nyClient, "PAKKSEDDEL" + Interlocked.Increment(ref KlientNr).ToString(), Settings.CORDEL_PATH,
                                   Settings.SERVER_BUFFERSIZE, null);
             }
         }

@@ -75,6 +75,11 @@ namespace HTServerServer
                 folderWatcherThread.Abort();
             }
 
+            if (httpWatcherThread != null)
+            {
+                hw.StopWatcher();
+            }
+
         }
 
     }

@@ -90,8 +90,9 @@ namespace HTServerServer
                 USE_HTTP_WATCHER = (int)serviceKey.GetValue("UseHttpWatcher", 0);
                 HTTP_WATCHER_URL = (string)serviceKey.GetValue("HttpWatcherUrl", "");
                 HTTP_WATHCER_INTERVAL = 10000;
-                // A non-numeric interval also leaves 0 here, not 10000.
-                int.TryParse(serviceKey.GetValue("HttpWatcherInterval", "10000").ToString(), out HTTP_WATHCER_INTERVAL);
+                // A non-numeric interval keeps the default 10000.
+                if (!int.TryParse(serviceKey.GetValue("HttpWatcherInterval", "10000").ToString(), out HTTP_WATHCER_INTERVAL))
+                    HTTP_WATHCER_INTERVAL = 10000;
                 HENTEORDRE_NR = 0;
                 int.TryParse(serviceKey.GetValue("PickupOrderNumber", "0").ToString(), out HENTEORDRE_NR);
                 LOG_PATH = (string)serviceKey.GetValue("LogPath", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"HTServer\\Logs"));
