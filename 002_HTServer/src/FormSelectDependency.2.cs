@@ -18,8 +18,8 @@ namespace HTServer
             // OK stays disabled until the combo box holds text, so the dialog can never return OK
             // with an empty name.
             buttonOk.Enabled = false;
-            RegistryKey key = Registry.CurrentConfig.OpenSubKey("Software\\Cordel\\Servers");
-            comboBoxTfServers.Items.AddRange(key.GetSubKeyNames());
+            using (RegistryKey key = Registry.CurrentConfig.OpenSubKey("Software\\Cordel\\Servers"))
+                comboBoxTfServers.Items.AddRange(key.GetSubKeyNames());
         }
 
         private void buttonOK_Click(object sender, EventArgs e)

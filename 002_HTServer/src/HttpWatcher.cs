@@ -51,11 +51,12 @@ namespace HTServer
                         }
                     }
                 }
-                IntervalTimer.Change(0, Interval);
             }
-            catch
-            { 
+            catch (Exception ex)
+            {
+                Program.logger.Write("HttpWatcher: Exception ved lesing av eksisterende filer: " + ex.Message, Logging.Logger.LogLevelError);
             }
+            IntervalTimer.Change(0, Interval);
         }
 
         private void ProcessUrl(Object state)
@@ -65,8 +66,8 @@ namespace HTServer
                 // A new random name per poll keeps one download from overwriting another.
                 string tempFile = Path.Combine(DownloadDir, Path.GetRandomFileName());
                 
-                WebClient client = new WebClient();
-                client.DownloadFile(Url, tempFile);
+                using (WebClient client = new WebClient())
+                    client.DownloadFile(Url, tempFile);
 
                 FileInfo fileInfo = new FileInfo(tempFile);
 

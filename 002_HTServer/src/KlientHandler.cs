@@ -22,6 +22,7 @@ namespace HTServer
         private bool stopDataOverforing;
         private string EksportMappeSti;
         private CordelSaver Saver = new CordelSaver();
+        private static readonly object LockThis = new object();
 
         internal KlientHandler(TcpClient _client, string _id, string _eksportpath, int _buffsize = 1024, CordelSaver saver = null)
         {
@@ -75,6 +76,7 @@ namespace HTServer
                                         if (int.TryParse(BR.ReadString(), out lengde) && lengde >= 0)
                                         {
                                             DataLengde = lengde;
+                                            TotalBytesLest = 0;
                                             stopDataOverforing = false;
                                             Motta_Pakkseddel();
                                         }
@@ -98,6 +100,10 @@ namespace HTServer
                     catch (EndOfStreamException)
                     {
                     }
+                    catch (IOException e)
+                    {
+                        Console.WriteLine(ID + ": IOException: " + e.Message);
+                    }
 
 
                 }
@@ -110,33 +116,29 @@ namespace HTServer
         /// </summary>
         private void Motta_Pakkseddel()
         {
-            object LockThis = new object();
-
-            using (NetworkStream NS = klient.GetStream())
-            using(BufferedStream BufferedStream = new BufferedStream(NS))
+            // The stream is not closed here: the connection carries further commands.
+            NetworkStream NS = klient.GetStream();
+            Console.WriteLine(ID + ": Mottar data.....");
+            using (MemoryStream mData = new MemoryStream())
             {
-                Console.WriteLine(ID + ": Mottar data.....");
-                using (MemoryStream mData = new MemoryStream())
+                while (TotalBytesLest < DataLengde && !stopDataOverforing)
                 {
-                    while (TotalBytesLest < DataLengde && !stopDataOverforing)
-                    {
-                        BytesLest = BufferedStream.Read(buffer, 0, buffer.Length);
-                        if (BytesLest == 0)
-                            break;
-                        mData.Write(buffer, 0, BytesLest);
-                        TotalBytesLest += BytesLest;
-                    }
-
-                    if (TotalBytesLest == DataLengde)
-                    {
-                        lock (LockThis)
-                        {
-                            SaveImportData(mData, ID);
-                        }
-                    }
-                    else
-                        Console.WriteLine(ID + "FERDIG_ERROR... Feil :" + BytesLest.ToString());
+                    BytesLest = NS.Read(buffer, 0, Math.Min(buffer.Length, DataLengde - TotalBytesLest));
+                    if (BytesLest == 0)
+                        break;
+                    mData.Write(buffer, 0, BytesLest);
+                    TotalBytesLest += BytesLest;
                 }
+
+                if (TotalBytesLest == DataLengde)
+                {
+                    lock (LockThis)
+                    {
+                        SaveImportData(mData, ID);
+                    }
+                }
+                else
+                    Console.WriteLine(ID + "FERDIG_ERROR... Feil :" + BytesLest.ToString());
             }
         }
 
@@ -174,9 +176,10 @@ namespace HTServer
                         Program.logger.Write("KlientHandler: Lagrer fil: " + filepath, Logger.LogLevelDebug);
                         using (Stream importfile = new FileStream(filepath, FileMode.Open))
                         {
-                            fileParser = new FileParserGof();
-                            orderDictionary = fileParser.Parse(importfile, out import);
-                            Saver.SaveToCordel(orderDictionary, import);
+                            HtermImport oldImport;
+                            FileParser oldParser = new FileParserGof();
+                            Dictionary<HtermOrdre, List<HtermItem>> oldOrders = oldParser.Parse(importfile, out oldImport);
+                            Saver.SaveToCordel(oldOrders, oldImport);
                         }
                         File.Delete(filepath);
                     }
@@ -245,9 +248,12 @@ namespace HTServer
                 // set name to same as UploadFile 
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Program.GetFtpUploadUri());
                 request.Method = WebRequestMethods.Ftp.ListDirectory;
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-                string[] filedescriptions = sr.ReadToEnd().Split('\n');
+                string[] filedescriptions;
+                using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                {
+                    filedescriptions = sr.ReadToEnd().Split('\n');
+                }
                 int sufix = 0;
 
                 bool FilenameAvailable = false;
@@ -275,17 +281,18 @@ namespace HTServer
                     }
                 }
 
-                WebClient client = new WebClient();
-
-                UriBuilder uriBuilder = new UriBuilder(uriString);
-                if (sufix > 0)
+                using (WebClient client = new WebClient())
                 {
-                    uriBuilder.Path += sufix.ToString();
-                }
+                    UriBuilder uriBuilder = new UriBuilder(uriString);
+                    if (sufix > 0)
+                    {
+                        uriBuilder.Path += sufix.ToString();
+                    }
 
-                if (uriBuilder.Scheme == Uri.UriSchemeFtp)
-                {
-                    client.UploadString(uriBuilder.Uri, data);
+                    if (uriBuilder.Scheme == Uri.UriSchemeFtp)
+                    {
+                        client.UploadString(uriBuilder.Uri, data);
+                    }
                 }
 
                 success = true;

@@ -60,7 +60,7 @@ namespace HTServer
             // Installation is aborted unless at least one server is listed under this key and the
             // user picks one in the dialog. The chosen name becomes the only service this service
             // depends on.
-            RegistryKey key = Registry.CurrentConfig.OpenSubKey("Software\\Cordel\\Servers");
+            using (RegistryKey key = Registry.CurrentConfig.OpenSubKey("Software\\Cordel\\Servers"))
             if (key != null && key.SubKeyCount > 0)
             {
                 FormSelectDependency dlg = new FormSelectDependency();

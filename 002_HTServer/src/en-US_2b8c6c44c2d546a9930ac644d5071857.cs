@@ -29,7 +29,7 @@ namespace HTServer
 
         /// <summary>
         /// Throws FileHandlerException at once if the file is missing. Otherwise parsing and saving
-        /// run on a new foreground thread, and errors there do not reach the caller.
+        /// run on a new foreground thread, and errors there are logged, not passed to the caller.
         /// </summary>
         public void ProcessFileAsync()
         {
@@ -81,6 +81,11 @@ namespace HTServer
                         Program.logger.Write("Exception ved kopiering av feilfil: " + ex2.Message, Logging.Logger.LogLevelError);
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                // Any other failure, a failed save among them, leaves the file in place.
+                Program.logger.Write("Exception ved lagring av fil: " + ex.Message, Logging.Logger.LogLevelError);
             }
         }
     }

@@ -107,8 +107,7 @@ namespace HTServer
             {
                 // Callbacks can run on several pool threads at once, hence Interlocked. The first
                 // client is named PAKKSEDDEL1.
-                Interlocked.Increment(ref KlientNr);
-                new KlientHandler(tcpKlient, "PAKKSEDDEL" + KlientNr, Program.CORDEL_PATH, Program.SERVER_BUFFERSIZE, null);
+                new KlientHandler(tcpKlient, "PAKKSEDDEL" + Interlocked.Increment(ref KlientNr), Program.CORDEL_PATH, Program.SERVER_BUFFERSIZE, null);
             }
         }
     }

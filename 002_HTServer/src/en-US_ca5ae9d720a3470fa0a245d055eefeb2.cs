@@ -78,7 +78,11 @@ namespace HTServer
             fs.Position = 0;
             StreamReader sr = new StreamReader(fs);
             string firstLine = sr.ReadLine();
-            
+            // An empty file has no first line and no format.
+            if (firstLine == null)
+            {
+                return retVal;
+            }
 
             if (firstLine.Contains("xml"))
             {
