@@ -70,6 +70,17 @@ namespace HTServer.Tests
             Assert.Equal("bcdef", reader.ReadToEnd());
         }
 
+        [Fact]
+        public void CachedTextReaderReadLineGivesNullAtEnd()
+        {
+            var reader = new CachedTextReader(new StringReader("a\n\nb"));
+
+            Assert.Equal("a", reader.ReadLine());
+            Assert.Equal("", reader.ReadLine());
+            Assert.Equal("b", reader.ReadLine());
+            Assert.Null(reader.ReadLine());
+        }
+
         [Theory]
         [InlineData("text", RdmType.String)]
         [InlineData((byte)7, RdmType.Int16)]

@@ -189,7 +189,8 @@ namespace Garrovia.Rdm
             while (true)
             {
                 int c = ReadChar();
-                if (c == -1) break;
+                // At end of data a call that read nothing returns null, as TextReader.ReadLine does.
+                if (c == -1) return sb.Length == 0 ? null : sb.ToString();
                 if (c == '\r')
                 {
                     c = ReadChar();
@@ -203,7 +204,6 @@ namespace Garrovia.Rdm
                 if (c == '\n') break;
                 sb.Append((char)c);
             }
-            // At end of data this returns an empty string rather than null.
             return sb.ToString();
         }
 
