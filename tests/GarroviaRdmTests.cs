@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Threading.Tasks;
 using Garrovia.Rdm;
 using Garrovia.Rdm.Util;
 using Xunit;
@@ -79,6 +80,16 @@ namespace HTServer.Tests
             Assert.Equal("", reader.ReadLine());
             Assert.Equal("b", reader.ReadLine());
             Assert.Null(reader.ReadLine());
+        }
+
+        [Fact]
+        public void ConnectionDisposesAfterItsCommandMovedAway()
+        {
+            var connection = new RdmConnection();
+            var command = connection.CreateCommand();
+            command.Connection = new RdmConnection();
+
+            Assert.True(Task.Run(() => connection.Dispose()).Wait(10000));
         }
 
         [Theory]

@@ -334,12 +334,9 @@ namespace Garrovia.Rdm {
 
 		internal void Close() {
 			Reader = null;
-			if (mySqlStmt != null)
-				mySqlStmt.Free();
-			if (Connection != null) {
-				Connection.RemoveCommand(this);
-				Connection = null;				
-			}
+			FreeSqlStmt();
+			// The Connection setter removes this command from the connection.
+			Connection = null;
 		}
 
 		internal void ConnectionClosed() {

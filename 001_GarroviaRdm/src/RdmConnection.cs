@@ -478,12 +478,9 @@ namespace Garrovia.Rdm
     [ComVisibleAttribute(true)]
     protected override DbCommand CreateDbCommand()
     {
-      // The command is registered here, so Close can notify it and Dispose can close it.
+      // The command's constructor registers it with this connection, so Close can notify it and
+      // Dispose can close it.
       RdmCommand dbCommand = new RdmCommand(this);
-      lock (myCommandList)
-      {
-        myCommandList.Add(dbCommand); 
-      }
       return dbCommand;
     }
 
