@@ -124,6 +124,18 @@ namespace HTServer.Tests
         }
 
         [Fact]
+        public void DisposingCommandClosesItsReader()
+        {
+            using (var connection = Open("dc"))
+            {
+                var command = new RdmCommand("select id from dc", connection);
+                var reader = command.ExecuteReader();
+                command.Dispose();
+                Assert.True(reader.IsClosed);
+            }
+        }
+
+        [Fact]
         public void GetSchemaListsTheTableAndItsColumns()
         {
             using (var connection = Open("sch"))

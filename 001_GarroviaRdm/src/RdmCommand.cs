@@ -219,8 +219,9 @@ namespace Garrovia.Rdm {
 		}
 
 		protected override void Dispose(bool disposing) {
-			if (disposing && Statement != null) {
-				Statement.Dispose();
+			// Closes the reader, frees the statement and leaves the connection, as Close does.
+			if (disposing) {
+				Close();
 			}
 		}
 
