@@ -124,6 +124,21 @@ namespace HTServer.Tests
         }
 
         [Fact]
+        public void KeyInfoReaderReturnsTheRows()
+        {
+            using (var connection = Open("ki"))
+            {
+                Execute(connection, "insert into ki values (1, 'one')");
+                using (var command = new RdmCommand("select id, s from ki", connection))
+                using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal("one", reader.GetString(1));
+                }
+            }
+        }
+
+        [Fact]
         public void DisposingCommandClosesItsReader()
         {
             using (var connection = Open("dc"))

@@ -238,10 +238,9 @@ namespace Garrovia.Rdm {
 			mySqlStmt.Close();
 			if (!myPrepared)
 				Prepare();
-			// For SchemaOnly or KeyInfo the statement is only prepared, which is enough to
-			// describe the columns without running it.
-			if ((behavior & CommandBehavior.SchemaOnly) != CommandBehavior.SchemaOnly &&
-				(behavior & CommandBehavior.KeyInfo) != CommandBehavior.KeyInfo)
+			// For SchemaOnly the statement is only prepared, which is enough to describe the
+			// columns without running it.
+			if ((behavior & CommandBehavior.SchemaOnly) != CommandBehavior.SchemaOnly)
 				executeWithParams();
 			_updateData();
 			// Replaces any earlier reader; ExecuteReader then sets its new reader.
