@@ -118,6 +118,8 @@ namespace HTServer.Tests
                 transaction = connection.BeginTransaction();
                 Execute(connection, "insert into tr values (2, 'dropped')");
                 transaction.Rollback();
+                using (connection.BeginTransaction())
+                    Execute(connection, "insert into tr values (3, 'left uncommitted')");
                 Assert.Equal("kept", Scalar(connection, "select s from tr"));
                 Assert.Equal(1L, Convert.ToInt64(Scalar(connection, "select count(*) from tr")));
             }

@@ -93,10 +93,15 @@ namespace Garrovia.Rdm
     }
 
     /// <summary>
-    /// Only sets the flag; an open transaction is not rolled back here.
+    /// A transaction still active on its connection, neither committed nor rolled back, is rolled
+    /// back here.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
+      if (disposing && myConnection.Transaction == this)
+      {
+        myConnection.Rollback(IsolationLevel == IsolationLevel.Snapshot ? true : false);
+      }
       myDisposed = true;
     }
   }
