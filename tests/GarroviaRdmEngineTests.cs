@@ -141,6 +141,25 @@ namespace HTServer.Tests
         }
 
         [Fact]
+        public void NullColumnReadsAsDBNull()
+        {
+            using (var connection = Open("nu"))
+            {
+                Execute(connection, "insert into nu values (1, null)");
+                using (var command = new RdmCommand("select id, s from nu", connection))
+                using (var reader = command.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    var values = new object[2];
+                    reader.GetValues(values);
+                    Assert.Equal(DBNull.Value, values[1]);
+                    Assert.Equal(DBNull.Value, reader.GetValue(1));
+                    Assert.Equal(DBNull.Value, reader["s"]);
+                }
+            }
+        }
+
+        [Fact]
         public void DisposingCommandClosesItsReader()
         {
             using (var connection = Open("dc"))

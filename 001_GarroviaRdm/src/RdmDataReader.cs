@@ -279,8 +279,8 @@ namespace Garrovia.Rdm
 
         IDataReader IDataRecord.GetData(int ordinal)
         {
-            // The cast throws InvalidCastException for every column, since GetObject never returns
-            // an IDataReader, and a null column gives null.
+            // The cast throws InvalidCastException for every column, a null one included, since
+            // GetObject never returns an IDataReader.
             return (IDataReader)this[ordinal];
         }
 
@@ -596,8 +596,6 @@ namespace Garrovia.Rdm
         {
             this.ValidateRow();
             this.ValidateColumn(ordinal);
-            // Unlike the standard contract, a null column is returned as null rather than
-            // DBNull.Value.
             return this.GetObject(ordinal);
         }
 
@@ -764,12 +762,12 @@ namespace Garrovia.Rdm
             // Null check comes first so a null value of any type never reaches a typed accessor.
             if (this.myRow[column].Null)
             {
-                return null;
+                return DBNull.Value;
             }
             switch (this.DataType(column))
             {
             case SqlType.tNULL:
-                return null;
+                return DBNull.Value;
             case SqlType.tCHAR:
             case SqlType.tVARCHAR:
             case SqlType.tWCHAR:
