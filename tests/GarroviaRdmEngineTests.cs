@@ -160,6 +160,22 @@ namespace HTServer.Tests
         }
 
         [Fact]
+        public void LobColumnsLoadIntoDataTable()
+        {
+            using (var connection = engine.Open("rdm"))
+            {
+                Execute(connection, "drop table if exists lob");
+                Execute(connection, "create table lob (id integer primary key, cl clob, bl blob)");
+                Execute(connection, "insert into lob values (1, 'text', x'0102')");
+                var table = new DataTable();
+                using (var command = new RdmCommand("select cl, bl from lob", connection))
+                    table.Load(command.ExecuteReader());
+                Assert.Equal("text", table.Rows[0]["cl"]);
+                Assert.Equal(new byte[] { 1, 2 }, (byte[])table.Rows[0]["bl"]);
+            }
+        }
+
+        [Fact]
         public void DisposingCommandClosesItsReader()
         {
             using (var connection = Open("dc"))

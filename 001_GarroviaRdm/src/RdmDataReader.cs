@@ -445,8 +445,7 @@ namespace Garrovia.Rdm
             {
                 this.myMetaData = this.GenerateMetaData();
             }
-            // Returns the schema's DataType entry, which for CLOB and BLOB is TextReader or Stream
-            // even though GetValue returns string or byte[].
+            // Returns the schema's DataType entry, the type GetValue returns for a non-null value.
             return (Type)this.myMetaData.Rows[ordinal]["DataType"];
         }
 
@@ -886,7 +885,7 @@ namespace Garrovia.Rdm
                 case SqlType.tCLOB:
                 case SqlType.tWCLOB:
                     row[SchemaTableColumn.ColumnSize] = descriptor.Precision;
-                    row[SchemaTableColumn.DataType] = typeof(System.IO.TextReader);
+                    row[SchemaTableColumn.DataType] = typeof(string);
                     row[SchemaTableColumn.IsLong] = true;
                     break;
                 case SqlType.tBINARY:
@@ -896,7 +895,7 @@ namespace Garrovia.Rdm
                     break;
                 case SqlType.tBLOB:
                     row[SchemaTableColumn.ColumnSize] = descriptor.Precision;
-                    row[SchemaTableColumn.DataType] = typeof(System.IO.Stream);
+                    row[SchemaTableColumn.DataType] = typeof(byte[]);
                     row[SchemaTableColumn.IsLong] = true;
                     break;
                 case SqlType.tBOOL:
