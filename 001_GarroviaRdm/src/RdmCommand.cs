@@ -287,10 +287,10 @@ namespace Garrovia.Rdm {
 
 		public override object ExecuteScalar() {
 			RdmDataReader r = ExecuteReader(CommandBehavior.Default);
-			// With no rows the reader is left open; it is closed when the next execution replaces
-			// it.
+			// With no rows the reader is closed as well, so no result set stays open.
 			if (!r.Read())
 			{
+				r.Close();
 				return null;
 			}
 
