@@ -553,8 +553,7 @@ namespace Garrovia.Rdm
     {
       if (databaseName == null)
       {
-        // This passes the null value, not the name "databaseName", as the parameter name.
-        throw new ArgumentNullException(databaseName);
+        throw new ArgumentNullException("databaseName");
       }
 
       // The name is stored even when closed, so it takes effect at the next Open.
