@@ -45,11 +45,12 @@ namespace Garrovia.Rdm
 			set
 			{
 				validateIndex(index);
-				// The old parameter is released before the new one is checked. If the check
-				// throws, the old one stays in the list but no longer points back to this
-				// collection.
+				// The new parameter is checked before the old one is released, so a rejected
+				// value leaves the list as it was; the parameter already in place may be set again.
+				if (value != myParameters[index])
+					validateRdmParameter(value);
 				myParameters[index].Collection = null;
-				myParameters[index] = validateRdmParameter(value);
+				myParameters[index] = value;
 				value.Collection = this;
 			}
 		}
@@ -73,12 +74,15 @@ namespace Garrovia.Rdm
 			get { return findByName(parameterName); }
 			set
 			{
-				// findByName leaves the match position in myLastIndex, which the next line relies
+				// findByName leaves the match position in myLastIndex, which the lines below rely
 				// on.
 				findByName(parameterName);
-				// The replaced parameter keeps its Collection reference, so it cannot be added
-				// elsewhere.
-				myParameters[myLastIndex] = validateRdmParameter(value);
+				// As in the index setter, the replaced parameter is released after the new one is
+				// checked.
+				if (value != myParameters[myLastIndex])
+					validateRdmParameter(value);
+				myParameters[myLastIndex].Collection = null;
+				myParameters[myLastIndex] = value;
 				value.Collection = this;
 			}
 		}
