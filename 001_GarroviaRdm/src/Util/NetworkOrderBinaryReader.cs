@@ -47,10 +47,10 @@ namespace Garrovia.Rdm.Util
 
 		public override float ReadSingle()
 		{
-			// The stream must supply all 4 bytes. A short read throws instead of decoding a
-			// partial value.
-			byte[] buff = new byte[4];
-			if (Read(buff, 0, 4) != 4)
+			// ReadBytes reads on until all 4 bytes have arrived; it returns fewer only when the
+			// stream ends, which throws instead of decoding a partial value.
+			byte[] buff = ReadBytes(4);
+			if (buff.Length != 4)
 			{
 				throw new EndOfStreamException();
 			}
@@ -61,8 +61,8 @@ namespace Garrovia.Rdm.Util
 
 		public override double ReadDouble()
 		{
-			byte[] buff = new byte[8];
-			if (Read(buff, 0, 8) != 8)
+			byte[] buff = ReadBytes(8);
+			if (buff.Length != 8)
 			{
 				throw new EndOfStreamException();
 			}

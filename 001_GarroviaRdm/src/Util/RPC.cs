@@ -211,11 +211,8 @@ namespace Garrovia.Rdm.Util
         public Guid ReadGuid()
         {
             byte t;
-            byte[] bytes = new byte[16];
-            // A single Read may return fewer bytes than asked even while the stream is still open,
-            // and that case also throws here.
-            if (input.Read(bytes, 0, 16) != 16)
-                throw new EndOfStreamException("Insufficient data available");
+            // Reads on until all 16 bytes have arrived, and throws only if the stream ends first.
+            byte[] bytes = ReadCountedBytes(16);
 
             t = bytes[0]; bytes[0] = bytes[3]; bytes[3] = t;
             t = bytes[1]; bytes[1] = bytes[2]; bytes[2] = t;
@@ -232,9 +229,7 @@ namespace Garrovia.Rdm.Util
         public decimal ReadDecimal()
         {
             // A decimal always takes exactly 37 bytes on the wire, with no length prefix.
-            byte[] bytes = new byte[37];
-            if (input.Read(bytes, 0, 37) != 37)
-                throw new EndOfStreamException("Insufficient data available");
+            byte[] bytes = ReadCountedBytes(37);
             return DecimalConverter.BcdToDecimal(bytes);
         }
 
@@ -261,8 +256,7 @@ namespace Garrovia.Rdm.Util
             // longer aligned with the message.
             if (count > bytes.Length)
                 throw new IOException("Insufficient buffer supplied");
-            if (input.Read(bytes, 0, count) != count)
-                throw new EndOfStreamException("Insufficient data available");
+            ReadCountedBytes(count).CopyTo(bytes, 0);
             return count;
         }
 

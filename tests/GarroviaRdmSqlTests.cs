@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Garrovia.Rdm.Util;
+using Xunit;
+
+namespace HTServer.Tests
+{
+    /// <summary>Garrovia.Rdm's wire and engine calls, through their edge cases.</summary>
+    public class GarroviaRdmSqlTests
+    {
+        [Fact]
+        public void ValuesArrivingOneByteAtATimeAreReadWhole()
+        {
+            var guid = Guid.Parse("00112233-4455-6677-8899-aabbccddeeff");
+            var wire = new byte[] { 0x00, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88, 0x99, 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff }
+                .Concat(DecimalConverter.DecimalToBcd(-1234.567m))
+                .Concat(BitConverter.GetBytes(2.5f).Reverse()).Concat(BitConverter.GetBytes(-0.125).Reverse())
+                .Concat(new byte[] { 0, 0, 0, 3, 7, 8, 9 }).ToArray();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var sender = new Thread(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    client.NoDelay = true;
+                    try
+                    {
+                        foreach (var b in wire)
+                        {
+                            client.GetStream().Write(new[] { b }, 0, 1);
+                            Thread.Sleep(5);
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // The reader gave up early; its assertion tells why.
+                    }
+                }
+            });
+            sender.Start();
+            using (var rpc = new RPC(new RdmHostInfo("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port)))
+            {
+                Assert.Equal(guid, rpc.ReadGuid());
+                Assert.Equal(-1234.567m, rpc.ReadDecimal());
+                Assert.Equal(2.5f, rpc.ReadSingle());
+                Assert.Equal(-0.125, rpc.ReadDouble());
+                var bytes = new byte[8];
+                Assert.Equal(3, rpc.ReadBytes(bytes));
+                Assert.Equal(new byte[] { 7, 8, 9 }, bytes.Take(3));
+            }
+            sender.Join();
+            listener.Stop();
+        }
+    }
+}
