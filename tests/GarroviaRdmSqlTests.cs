@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Garrovia.Rdm;
+using Garrovia.Rdm.Sql;
 using Garrovia.Rdm.Util;
 using Xunit;
 
@@ -54,6 +56,22 @@ namespace HTServer.Tests
             }
             sender.Join();
             listener.Stop();
+        }
+
+        [Fact]
+        public void LocalEngineErrorTextIsCopiedAndLeftToTheLibrary()
+        {
+            var rsql = new RsqlLocal(null, "s", RdmTfsType.TfsTypeUnspecified, null);
+            using (rsql)
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var error = rsql.GetRsqlError(RsqlErrorCode.errSYNTAX);
+                    Assert.Equal("42000", error.SqlState);
+                    Assert.Equal("syntax error", error.ErrMessage);
+                }
+                rsql.Free();
+            }
         }
     }
 }

@@ -111,12 +111,12 @@ E rsqlSetReadOnlyTrmode(void *h, int16_t v) { CONN(h); c->rdonly = v != 0; retur
 E rsqlTransStatus(void *h, int32_t *v) { CONN(h); *v = eng_trans_status(c); return 0; }
 E rsqlTransact(void *h, int32_t type, int16_t rdonly, const char *id) { CONN(h); return eng_transact(c, type, rdonly, id); }
 
-char *rsqlGetErrorMsgEx(int32_t err, char **state, char **message)   /* freed by the CLR */
+char *rsqlGetErrorMsgEx(int32_t err, char **state, char **message)   /* the library keeps the strings */
 {
     const char *n, *st, *m;
     eng_error_msg(err, &n, &st, &m);
-    *state = strdup(st), *message = strdup(m);
-    return strdup(n);
+    *state = (char *)st, *message = (char *)m;
+    return (char *)n;
 }
 
 E rsqlGetErrorInfo(void *h, char *buf, int16_t len)   /* 0 even when the text is cut */
@@ -139,7 +139,7 @@ E rsqlAllocStmtEx(void *hc, int16_t deferBlobs, void **hs)
 }
 
 E rsqlCloseStmt(void *h) { STMT(h); return eng_close_stmt(s); }
-E rsqlFreeStmt(void *h) { return eng_free_stmt(HN(h)); }
+E rsqlFreeStmt(void **h) { return eng_free_stmt(HN(*h)); }
 
 static E prep(void *h, const char *q, int32_t *type, uint16_t *np, uint16_t *nc, int run)
 {

@@ -120,9 +120,10 @@ namespace Garrovia.Rdm.Sql
         // ============================================================
 
         //CWrap - char *rsqlGetErrorMsgEx(int error, char **state, char **errorMessage)
-        // The string returned is nul-terminated
+        // The strings returned are nul-terminated and belong to the library, so they are passed
+        // as pointers, copied by the caller and never freed.
         [DllImport(DllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
-        internal static extern string rsqlGetErrorMsgEx(RsqlErrorCode error, ref string state, ref string errorMessage);
+        internal static extern IntPtr rsqlGetErrorMsgEx(RsqlErrorCode error, ref IntPtr state, ref IntPtr errorMessage);
 
         //CWrap - int rsqlGetErrorInfo(void *handle, char *buffer, short len)
         [DllImport(DllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
@@ -142,7 +143,7 @@ namespace Garrovia.Rdm.Sql
 
         //CWrap - int rsqlFreeStmt(void **hStmt)
         [DllImport(DllName, CallingConvention = CallingConvention.StdCall)]
-        internal static extern RsqlErrorCode rsqlFreeStmt(IntPtr hStmt);
+        internal static extern RsqlErrorCode rsqlFreeStmt(ref IntPtr hStmt);
 
         //CWrap - int rsqlPrepareEx(void *hStmt, char *query, int *statementType, unsigned short *parameterCount, unsigned short *columnCount)
         [DllImport(DllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Garrovia.Rdm.Sql
@@ -313,7 +314,10 @@ namespace Garrovia.Rdm.Sql
         protected override String[] RsqlGetErrorMsgEx(RsqlErrorCode err)
         {
             String[] str = new String[3];
-            str[0] = NativeMethods.rsqlGetErrorMsgEx(err, ref str[1], ref str[2]);
+            IntPtr state = IntPtr.Zero, message = IntPtr.Zero;
+            str[0] = Marshal.PtrToStringAnsi(NativeMethods.rsqlGetErrorMsgEx(err, ref state, ref message));
+            str[1] = Marshal.PtrToStringAnsi(state);
+            str[2] = Marshal.PtrToStringAnsi(message);
             return str;
         }
 

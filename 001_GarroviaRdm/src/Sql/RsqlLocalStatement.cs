@@ -60,7 +60,7 @@ namespace Garrovia.Rdm.Sql
         // connection never enter the native library at the same time.
         lock (Rsql)
         {
-          NativeMethods.rsqlFreeStmt(intHandle);
+          NativeMethods.rsqlFreeStmt(ref intHandle);
         }
       }
     }
@@ -101,9 +101,10 @@ namespace Garrovia.Rdm.Sql
     protected override void RsqlFreeStmt()
     {
       RsqlErrorCode rc;
+      IntPtr intHandle = (IntPtr)Handle;
       lock (Rsql)
       {
-        rc = NativeMethods.rsqlFreeStmt((IntPtr)Handle);
+        rc = NativeMethods.rsqlFreeStmt(ref intHandle);
       }
       Handle = 0;
       if (rc != RsqlErrorCode.errSUCCESS)
