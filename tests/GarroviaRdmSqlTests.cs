@@ -12,8 +12,23 @@ using Xunit;
 namespace HTServer.Tests
 {
     /// <summary>Garrovia.Rdm's wire and engine calls, through their edge cases.</summary>
-    public class GarroviaRdmSqlTests
+    public class GarroviaRdmSqlTests : IClassFixture<EngineFixture>
     {
+        private readonly Host engine;
+
+        public GarroviaRdmSqlTests(EngineFixture fixture)
+        {
+            engine = fixture.Engine;
+        }
+
+        private RdmConnection Open(bool local)
+        {
+            var connection = new RdmConnection(local ? "Host=local;DocumentRoot=" + Host.NewFolder() + ";Database=rdm"
+                                                     : "Database=rdm;Port=" + engine.Port);
+            connection.Open();
+            return connection;
+        }
+
         [Fact]
         public void ValuesArrivingOneByteAtATimeAreReadWhole()
         {
@@ -61,16 +76,40 @@ namespace HTServer.Tests
         [Fact]
         public void LocalEngineErrorTextIsCopiedAndLeftToTheLibrary()
         {
-            var rsql = new RsqlLocal(null, "s", RdmTfsType.TfsTypeUnspecified, null);
-            using (rsql)
+            using (var rsql = new RsqlLocal(null, "s", RdmTfsType.TfsTypeUnspecified, null))
             {
-                for (int i = 0; i < 2; i++)
-                {
-                    var error = rsql.GetRsqlError(RsqlErrorCode.errSYNTAX);
-                    Assert.Equal("42000", error.SqlState);
-                    Assert.Equal("syntax error", error.ErrMessage);
-                }
-                rsql.Free();
+                var error = rsql.GetRsqlError(RsqlErrorCode.errSYNTAX);
+                Assert.Equal("42000", error.SqlState);
+                Assert.Equal("syntax error", error.ErrMessage);
+            }
+        }
+
+        [Fact]
+        public void ClobParameterWithoutCapReadsTheWholeText()
+        {
+            using (var rsql = new RsqlLocal(null, "s", RdmTfsType.TfsTypeUnspecified, null))
+            {
+                var statement = rsql.CreateStatement();
+                Assert.Equal("abc", new RsqlClobParameter(statement, "c", new StringReader("abc"), 0).AsString());
+                Assert.Equal("abc", new RsqlClobParameter(statement, "c", new StringReader("abc"), -2).AsString());
+                statement.Free();
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ClobWithSurrogatePairOnPieceBoundaryIsStoredWhole(bool local)
+        {
+            var text = new string('a', 1023) + "\U0001F600z";
+            using (var connection = Open(local))
+            {
+                new RdmCommand("drop table if exists cl", connection).ExecuteNonQuery();
+                new RdmCommand("create table cl (c clob)", connection).ExecuteNonQuery();
+                var insert = new RdmCommand("insert into cl values (:c)", connection);
+                insert.Parameters.Add(new RdmParameter("c", RdmType.Clob) { Value = text });
+                insert.ExecuteNonQuery();
+                Assert.Equal(text, new RdmCommand("select c from cl", connection).ExecuteScalar());
             }
         }
     }

@@ -34,13 +34,14 @@ namespace Garrovia.Rdm.Sql
 
 		public override string AsString()
 		{
-			// Each call consumes the reader, so a second call returns only what remains.
-			return new string(this.getChars(this.maxlen));
+			// Each call consumes the reader, so a second call returns only what remains. getChars
+			// applies the max given to the constructor itself.
+			return new string(this.getChars(-1));
 		}
 
 		public override byte[] AsBytes()
 		{
-			return BinaryConverter.ConvertFrom((this.getChars(this.maxlen)));
+			return BinaryConverter.ConvertFrom((this.getChars(-1)));
 		}
 
 		public override bool AsBoolean()
@@ -109,15 +110,18 @@ namespace Garrovia.Rdm.Sql
 		/// </summary>
 		public override void SendDataAtExec(RsqlStatement stmt)
 		{
-			UTF8Encoding e = new UTF8Encoding(false, false);
+			Encoder e = new UTF8Encoding(false, false).GetEncoder();
 			char[] chars;
 			do
 			{
 				chars = this.getChars(1024);
 				if (chars.Length == 0) break;
 				// Encoding each piece separately keeps memory bounded by the piece size, not by
-				// the whole text.
-				stmt.PutData(SqlType.tCLOB, e.GetBytes(chars));
+				// the whole text. The encoder keeps a high surrogate that ends a piece for the next
+				// one, so a pair split by the piece boundary is still encoded as one character.
+				byte[] bytes = new byte[e.GetByteCount(chars, 0, chars.Length, false)];
+				e.GetBytes(chars, 0, chars.Length, bytes, 0, false);
+				stmt.PutData(SqlType.tCLOB, bytes);
 			} while (true);
 			// Sent even when the stream was empty, so the server always receives an end marker.
 			stmt.PutData(SqlType.tNULL, new byte[] { 0 });
