@@ -85,13 +85,14 @@ namespace HTServer.Tests
         }
 
         [Fact]
-        public void ClobParameterWithoutCapReadsTheWholeText()
+        public void StreamParametersWithoutCapReadTheWholeValue()
         {
             using (var rsql = new RsqlLocal(null, "s", RdmTfsType.TfsTypeUnspecified, null))
             {
                 var statement = rsql.CreateStatement();
                 Assert.Equal("abc", new RsqlClobParameter(statement, "c", new StringReader("abc"), 0).AsString());
                 Assert.Equal("abc", new RsqlClobParameter(statement, "c", new StringReader("abc"), -2).AsString());
+                Assert.Equal(new byte[] { 1, 2 }, new RsqlBlobParameter(statement, "b", new MemoryStream(new byte[] { 1, 2 }), 0).AsBytes());
                 statement.Free();
             }
         }

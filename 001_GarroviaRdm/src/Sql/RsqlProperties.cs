@@ -290,11 +290,15 @@ namespace Garrovia.Rdm.Sql {
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
       }
-      // Capacity is nameLen + 1, which leaves room for a terminating character after the name.
+      // Capacity is nameLen + 1, which leaves room for a terminating character after the name, and
+      // that whole size is passed, as in RsqlGetTableName.
       name = new StringBuilder(nameLen + 1);
       lock (this.Statement.Rsql) {
         status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, (Int16)ColumnNumber, 
-            name, nameLen, System.IntPtr.Zero, out s1, out s2, out s3, out iscale, out inull);
+            name, (ushort)(nameLen + 1), System.IntPtr.Zero, out s1, out s2, out s3, out iscale, out inull);
+      }
+      if (status != RsqlErrorCode.errSUCCESS) {
+        throw new RdmException(status, "rsqlGetColDescr");
       }
       this.ColumnName = name.ToString();
       this.ColumnType = s1;
@@ -670,7 +674,8 @@ namespace Garrovia.Rdm.Sql {
       return BinaryConverter.ConvertToString(this.AsBytes());
     }
     public override byte [] AsBytes() {
-      return this.getBytes(maxlen);
+      // getBytes applies the max given to the constructor itself.
+      return this.getBytes(-1);
     }
     public override bool AsBoolean() { 
       // Fixed-width conversions read only as many bytes as the target type needs, starting where
