@@ -185,9 +185,7 @@ namespace Garrovia.Rdm.Sql
       RsqlErrorCode rc;
       lock (Rsql)
       {
-        // Unlike the other assign methods, this one binds by name only and does not pass
-        // parameterNumber.
-        rc = NativeMethods.rsqlAssignNullParam((IntPtr)Handle, parameter.ParameterName, 0);
+        rc = NativeMethods.rsqlAssignNullParam((IntPtr)Handle, parameter.ParameterName, parameterNumber);
       }
       if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlAssignNullParam");

@@ -96,12 +96,9 @@ namespace Garrovia.Rdm.Sql
 			return Guid.Empty;
 		}
 
-		/// <summary>
-		/// Unlike the other numeric getters, this returns -1, not 0.
-		/// </summary>
 		public override decimal AsDecimal()
 		{
-			return -1.0M;
+			return 0;
 		}
 	}
 }
