@@ -113,5 +113,14 @@ namespace HTServer.Tests
                 Assert.Equal(text, new RdmCommand("select c from cl", connection).ExecuteScalar());
             }
         }
+
+        [Fact]
+        public void DatabaseThatDoesNotOpenRaisesItsError()
+        {
+            using (var connection = Open(false))
+            {
+                Assert.Throws<RdmException>(() => connection.ChangeDatabase("missing/rdm"));
+            }
+        }
     }
 }

@@ -31,9 +31,9 @@ namespace Garrovia.Rdm.Sql
 		}
 
         /// <summary>
-        /// Resets the handle, allocates and connects. If connecting fails, the connection is freed
-        /// so that no handle leaks. The open mode is set before the database is opened because the
-        /// Database setter reads OpenMode.
+        /// Resets the handle, allocates and connects. If connecting or opening the database fails,
+        /// the connection is freed so that no handle leaks. The open mode is set before the database
+        /// is opened because the Database setter reads OpenMode.
         /// </summary>
         protected void Create (String databaseName, String openMode)
         {
@@ -48,8 +48,14 @@ namespace Garrovia.Rdm.Sql
             // The database is opened only when a name is given; when it is null, the connection
             // stays connected with no database open.
             OpenMode = openMode;
-            if (databaseName != null)
-                Database = databaseName;
+            if (databaseName != null) {
+                try {
+                    Database = databaseName;
+                } catch {
+                    Free ();
+                    throw;
+                }
+            }
         }
 
         protected abstract void RsqlAllocConn ();
@@ -102,13 +108,14 @@ namespace Garrovia.Rdm.Sql
             set
             {
                 // The name is cleared before the old database is closed and the new one opened, so
-                // if opening fails, Database reads null. The result code returned by RsqlOpenDB is
-                // not checked here.
+                // if opening fails, Database reads null and the error is thrown.
                 String oldDatabaseName = myDatabaseName;
                 myDatabaseName = null;
                 if ((oldDatabaseName != null) && (oldDatabaseName.Length > 0))
                     RsqlCloseDB (oldDatabaseName);
-                RsqlOpenDB (value, OpenMode);
+                RsqlErrorCode retCode = RsqlOpenDB (value, OpenMode);
+                if (retCode != RsqlErrorCode.errSUCCESS)
+                    throw new RdmException (retCode, "rsqlOpenDB");
                 myDatabaseName = value;
             }
         }
@@ -249,7 +256,7 @@ namespace Garrovia.Rdm.Sql
 
         /// <summary>
         /// Disconnect and free errors are swallowed, so the handle always ends up invalid and
-        /// calling Free twice does nothing.
+        /// calling Free twice does nothing. The connection is freed even when disconnecting fails.
         /// </summary>
         public void Free ()
         {
@@ -257,8 +264,14 @@ namespace Garrovia.Rdm.Sql
             {
                 try 
                 {
-                    RsqlDisconnect ();
-                    RsqlFreeConn ();
+                    try
+                    {
+                        RsqlDisconnect ();
+                    }
+                    finally
+                    {
+                        RsqlFreeConn ();
+                    }
                 } 
                 catch (RdmException)
                 {

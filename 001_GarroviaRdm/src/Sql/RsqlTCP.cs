@@ -30,8 +30,17 @@ namespace Garrovia.Rdm.Sql
                 throw new RdmException(RsqlErrorCode.errCOMERROR, e);
             }
             // This runs only after the channel exists, because creating the connection calls back
-            // into the overrides below, and they all use rpc.
-            Create(databaseName, openMode);
+            // into the overrides below, and they all use rpc. If it fails, nothing can dispose of
+            // this object, so the channel is closed here.
+            try
+            {
+                Create(databaseName, openMode);
+            }
+            catch
+            {
+                rpc.Close();
+                throw;
+            }
         }
 
         /// <summary>

@@ -30,7 +30,15 @@ namespace Garrovia.Rdm.Util
         public RPC(RdmHostInfo hostInfo)
         {
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(hostInfo.Host, hostInfo.Port);
+            try
+            {
+                socket.Connect(hostInfo.Host, hostInfo.Port);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
             stream = new NetworkStream(socket, true);
             input = new NetworkOrderBinaryReader(stream);
             output = new NetworkOrderBinaryWriter(stream);
