@@ -26,11 +26,15 @@ namespace Garrovia.Rdm.Sql
     }
 
     /// <summary>
-    /// Hashtable.Add throws ArgumentException if the key is already present. Callers must only add
-    /// a code after findError has returned null for it.
+    /// Hashtable.Add throws ArgumentException if the key is already present, and Hashtable allows
+    /// only one writer at a time. Two callers that both missed a code may both add it, so adding
+    /// runs under a lock and keeps the first entry.
     /// </summary>
     static void addError(RsqlErrorCode err, RsqlError error) {
-      errorTable.Add(err, error);
+      lock (errorTable) {
+        if (!errorTable.ContainsKey(err))
+          errorTable.Add(err, error);
+      }
     }
 
     /// <summary>

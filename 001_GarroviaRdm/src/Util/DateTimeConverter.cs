@@ -43,8 +43,9 @@ namespace Garrovia.Rdm.Util {
 
 		private static DateTime setTime(int time) {
 			// Adds half a millisecond (5 tenths) so the final division by 10 rounds to the nearest
-			// millisecond instead of truncating.
-			time += 5;
+			// millisecond instead of truncating. The last half millisecond of the day stays at
+			// 23:59:59.999 instead of rounding to hour 24.
+			time = Math.Min(time + 5, 863999999);
 			// hours 
 			int down = time / 60 / 60 / 1000 / 10;
 			// minutes
