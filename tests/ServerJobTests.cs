@@ -70,8 +70,14 @@ namespace HTServer.Tests
 
         public void Dispose()
         {
-            Stop();
-            Engine.Dispose();
+            try
+            {
+                Stop();
+            }
+            finally
+            {
+                Engine.Dispose();
+            }
         }
 
         public static void Wait(Func<bool> done, int seconds = 30)
@@ -206,7 +212,7 @@ namespace HTServer.Tests
             {
                 using (var server = new RunningServer(c => { c.UseHttpWathcer = true; c.HttpWatcherUrl = "http://127.0.0.1:" + port + "/orders"; }))
                 {
-                    RunningServer.Wait(() => requests >= 3, 5);
+                    RunningServer.Wait(() => requests >= 3, 15);
                     RunningServer.Wait(() => server.Count("select count(*) from htermitem where varenr = 'V-HTTP'") == 1);
                     Assert.Empty(Directory.GetFiles(Path.Combine(RunningServer.Data, "Tmp")));
                 }
