@@ -8,9 +8,9 @@ namespace HTServerConfig
         private RegistryKey _regConfig; 
         private string _serviceName = "HTServer";
 
-        public ConfigManager(string servciceName)
+        public ConfigManager(string serviceName)
         {
-            _serviceName = servciceName;
+            _serviceName = serviceName;
 
             // CreateSubKey opens the key if it exists and creates it otherwise, writable, under
             // the service's Parameters key; it needs write access to HKLM.
