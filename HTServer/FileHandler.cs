@@ -63,13 +63,13 @@ namespace HTServer
 				{
 					// The name has second resolution, so two failures within the same second
 					// collide and the copy throws.
-					string tmpFile = "ImportError_" + DateTime.Now.ToString("ddMMyyyy_HHmmss") + ".dat";
-					tmpFile = Path.Combine(Settings.GetErrorDirectory(), tmpFile);
+					string errorFile = "ImportError_" + DateTime.Now.ToString("ddMMyyyy_HHmmss") + ".dat";
+					errorFile = Path.Combine(Settings.GetErrorDirectory(), errorFile);
 					try
 					{
-						File.Copy(FileName, tmpFile);
+						File.Copy(FileName, errorFile);
 						File.Delete(FileName);
-						Settings.logger.Write("Feilfil flyttet til: " + tmpFile, Logger.LogLevelDebug);
+						Settings.logger.Write("Feilfil flyttet til: " + errorFile, Logger.LogLevelDebug);
 					}
 					catch(Exception ex2)
 					{

@@ -97,32 +97,32 @@ namespace HTServer
 					fileFormat = Format.GBAO10;
 				}
 
-				FileParserDravazaProject fpph = new FileParserDravazaProject();
-				if (fpph.CheckFormat(sr))
+				FileParserDravazaProject projectParser = new FileParserDravazaProject();
+				if (projectParser.CheckFormat(sr))
 				{
 					fileFormat = Format.DravazaProject;
 				}
 
-				FileParserDravazaItem fphi = new FileParserDravazaItem();
-				if (fphi.CheckFormat(sr))
+				FileParserDravazaItem itemParser = new FileParserDravazaItem();
+				if (itemParser.CheckFormat(sr))
 				{
 					fileFormat = Format.DravazaItem;
 				}
 
-				FileParserDravazaWork fphw = new FileParserDravazaWork();
-				if (fphw.CheckFormat(sr))
+				FileParserDravazaWork workParser = new FileParserDravazaWork();
+				if (workParser.CheckFormat(sr))
 				{
 					fileFormat = Format.DravazaWork;
 				}
 
-				FileParserDravazaCost fphc = new FileParserDravazaCost();
-				if (fphc.CheckFormat(sr))
+				FileParserDravazaCost costParser = new FileParserDravazaCost();
+				if (costParser.CheckFormat(sr))
 				{
 					fileFormat = Format.DravazaCost;
 				}
 
-				FileParserDravazaInvoice fphin = new FileParserDravazaInvoice();
-				if (fphin.CheckFormat(sr))
+				FileParserDravazaInvoice invoiceParser = new FileParserDravazaInvoice();
+				if (invoiceParser.CheckFormat(sr))
 				{
 					fileFormat = Format.DravazaInvoice;
 				}

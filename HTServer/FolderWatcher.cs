@@ -11,7 +11,7 @@ namespace HTServer
         FileSystemWatcher Watcher = new FileSystemWatcher();
         AutoResetEvent ResetEvent = new AutoResetEvent(false);
 
-        public void StartWathcer()
+        public void StartWatcher()
         {
             try
             {                

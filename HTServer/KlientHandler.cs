@@ -20,7 +20,7 @@ namespace HTServer
         string ID = "";
         int bufferSize=0;
         CordelSaver Saver = new CordelSaver();
-        static readonly object loc = new object(); //Felles for alle terminaler, så bare én lagrer om gangen
+        static readonly object saveLock = new object(); //Felles for alle terminaler, så bare én lagrer om gangen
 
         //Lagringsbuffer
         byte[] buffer;
@@ -159,7 +159,7 @@ namespace HTServer
                 if (TotalBytesLest == DataLengde)
                 {
                     //Lessync
-                    lock (loc)
+                    lock (saveLock)
                     {
                         SaveImportData(dataStream,ID);
                     }

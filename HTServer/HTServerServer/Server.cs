@@ -7,14 +7,14 @@ namespace HTServerServer
 {
 	public class Server
     {
-        private static FolderWatcher fw = new FolderWatcher();
+        private static FolderWatcher folderWatcher = new FolderWatcher();
         public static ManualResetEvent cordelDbOpen = new ManualResetEvent(true);
 
-        private Thread tcpListnerThread;
+        private Thread tcpListenerThread;
         private Thread folderWatcherThread;
         private Thread httpWatcherThread;
 
-        private static HttpWatcher hw;
+        private static HttpWatcher httpWatcher;
 
         // ReSharper disable once UnusedMember.Global
         public void Run()
@@ -24,7 +24,7 @@ namespace HTServerServer
 	        Settings.LoadSettingsFromReg();
 	        Settings.logger.AddLogWriter(new FileWriter(Settings.GetLogPath()+"\\HtermLog.txt"), Logger.LogLevelDebug);
 
-            hw = new HttpWatcher(Settings.GetHttpWatcherUrl(), Settings.GetTmpDirectory(),
+            httpWatcher = new HttpWatcher(Settings.GetHttpWatcherUrl(), Settings.GetTmpDirectory(),
                 Settings.GetErrorDirectory(), Settings.GetHttpWatcherInterval());
 
                 Cordel.SetLogger(Settings.logger);
@@ -35,9 +35,9 @@ namespace HTServerServer
                 // has opened the database and set it again.
                 cordelDbOpen.Reset();
                 Settings.logger.Write("Forsøker å starte Tcp-listener.", Logger.LogLevelDebug);
-                tcpListnerThread = new Thread(cNettverk.StartServer);
-                tcpListnerThread.IsBackground = true;
-				tcpListnerThread.Start();
+                tcpListenerThread = new Thread(cNettverk.StartServer);
+                tcpListenerThread.IsBackground = true;
+				tcpListenerThread.Start();
             }
 
             if (Settings.UseFolderWatcher())
@@ -45,7 +45,7 @@ namespace HTServerServer
                 // If the database never opens, this wait never returns and no watcher is started.
                 cordelDbOpen.WaitOne(); // Venter på at cordel skal blir ck
                 Settings.logger.Write("Forsøker å starte Folderwatcher.", Logger.LogLevelDebug);
-                folderWatcherThread = new Thread(fw.StartWathcer);
+                folderWatcherThread = new Thread(folderWatcher.StartWatcher);
                 folderWatcherThread.IsBackground = true;
                 folderWatcherThread.Start(); // Start underhuggerthread
             }
@@ -54,7 +54,7 @@ namespace HTServerServer
             {
                 cordelDbOpen.WaitOne(); // Venter på at cordel skal blir ck
                 Settings.logger.Write("HttpWatcher: Forsøker å starte HttpWatcher.", Logger.LogLevelDebug);
-                httpWatcherThread = new Thread(hw.StartWatcher);
+                httpWatcherThread = new Thread(httpWatcher.StartWatcher);
                 httpWatcherThread.IsBackground = true;
                 httpWatcherThread.Start(); // Start Underhuggerthread
             }
@@ -65,9 +65,9 @@ namespace HTServerServer
         // ReSharper disable once UnusedMember.Global
         public void Stop()
         {
-            if ((tcpListnerThread != null) && (tcpListnerThread.IsAlive))
+            if ((tcpListenerThread != null) && (tcpListenerThread.IsAlive))
             {
-                tcpListnerThread.Abort();
+                tcpListenerThread.Abort();
             }
 
             if ((folderWatcherThread != null) && (folderWatcherThread.IsAlive))
@@ -77,7 +77,7 @@ namespace HTServerServer
 
             if (httpWatcherThread != null)
             {
-                hw.StopWatcher();
+                httpWatcher.StopWatcher();
             }
 
         }

@@ -39,7 +39,7 @@ namespace HTServerServer
         public static string WATCHER_FILTER;
         public static int USE_HTTP_WATCHER;
         public static string HTTP_WATCHER_URL;
-        public static int HTTP_WATHCER_INTERVAL;
+        public static int HTTP_WATCHER_INTERVAL;
         public static int HENTEORDRE_NR;
         public static string LOG_PATH;
 		public static string OUTPUT_DIRECTORY;
@@ -89,10 +89,10 @@ namespace HTServerServer
                 WATCHER_FILTER = (string)serviceKey.GetValue("FolderWatcherFilter", "");
                 USE_HTTP_WATCHER = (int)serviceKey.GetValue("UseHttpWatcher", 0);
                 HTTP_WATCHER_URL = (string)serviceKey.GetValue("HttpWatcherUrl", "");
-                HTTP_WATHCER_INTERVAL = 10000;
+                HTTP_WATCHER_INTERVAL = 10000;
                 // A non-numeric interval keeps the default 10000.
-                if (!int.TryParse(serviceKey.GetValue("HttpWatcherInterval", "10000").ToString(), out HTTP_WATHCER_INTERVAL))
-                    HTTP_WATHCER_INTERVAL = 10000;
+                if (!int.TryParse(serviceKey.GetValue("HttpWatcherInterval", "10000").ToString(), out HTTP_WATCHER_INTERVAL))
+                    HTTP_WATCHER_INTERVAL = 10000;
                 HENTEORDRE_NR = 0;
                 int.TryParse(serviceKey.GetValue("PickupOrderNumber", "0").ToString(), out HENTEORDRE_NR);
                 LOG_PATH = (string)serviceKey.GetValue("LogPath", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"HTServer\\Logs"));
@@ -178,7 +178,7 @@ namespace HTServerServer
 
         public static int GetHttpWatcherInterval()
         {
-            return HTTP_WATHCER_INTERVAL;
+            return HTTP_WATCHER_INTERVAL;
         }
 
         public static int GetHenteordreNr()
