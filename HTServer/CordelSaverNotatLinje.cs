@@ -12,9 +12,9 @@ namespace HTServer
     {
         public override void SaveToCordel(Dictionary<HtermOrdre, List<HtermItem>> ordrer, HtermImport import)
         {
-            lock (CordelDBLink.Cordel.Mutex)
+            lock (Cordel.Mutex)
             {
-                CordelDBLink.Cordel.SaveNotatLinjerToDb(ordrer, import);
+                Cordel.SaveNotatLinjerToDb(ordrer, import);
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CordelDBLink;
 using HTServerServer;
 using Logging;
 
@@ -11,16 +12,16 @@ namespace HTServer
     public class CordelSaverStandard : CordelSaver
     {
 
-        protected override void PrepareOrders(Dictionary<CordelDBLink.HtermOrdre, List<CordelDBLink.HtermItem>> orders)
+        protected override void PrepareOrders(Dictionary<HtermOrdre, List<HtermItem>> orders)
         {
 			Settings.logger.Write("CordelSaverStandard: Forbereder lagring av ordrer i Cordel.", Logger.LogLevelDebug);
-            foreach (KeyValuePair<CordelDBLink.HtermOrdre, List<CordelDBLink.HtermItem>> kv in orders)
+            foreach (KeyValuePair<HtermOrdre, List<HtermItem>> kv in orders)
             {
-                kv.Key.Type = CordelDBLink.HtermOrdre.TypeStandard;
+                kv.Key.Type = HtermOrdre.TypeStandard;
             }
         }
 
-        protected override void PrepareImport(CordelDBLink.HtermImport import)
+        protected override void PrepareImport(HtermImport import)
         {
             import.IdKode = 346;
             import.Type = 12;

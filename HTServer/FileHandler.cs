@@ -31,9 +31,7 @@ namespace HTServer
 				throw new FileHandlerException();
 			}
 
-			var ph = new System.Threading.ThreadStart(this.ProcessFile);
-			System.Threading.Thread pt = new System.Threading.Thread(ph);
-            pt.Start();
+			new System.Threading.Thread(ProcessFile).Start();
 		}
 
 

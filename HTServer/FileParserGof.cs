@@ -37,7 +37,7 @@ namespace HTServer
             // Split never returns an empty array, so the length test never fires. An empty or
             // non-numeric first line makes int.Parse throw a FormatException instead of
             // FileParserDataException.
-            if (((lines.Length == 0) || (int.Parse(lines[0]) != StartOverforing)))
+            if (lines.Length == 0 || int.Parse(lines[0]) != StartOverforing)
             {
                 throw new FileParserDataException();
             }
@@ -55,7 +55,7 @@ namespace HTServer
             {
                 int start;
                 // Lines outside a 0001..0002 block are skipped. Each block gives exactly one item.
-                if (((int.TryParse(lines[i], out start)) && (start == StartLinje)))
+                if (int.TryParse(lines[i], out start) && start == StartLinje)
                 {
                     HtermOrdre ordre = new HtermOrdre();
                     ordre.AutofaktDate = importSync;
@@ -65,7 +65,7 @@ namespace HTServer
                     // value. A line shorter than four characters, or a block with no 0002 before
                     // the end of the file, throws ArgumentOutOfRangeException or
                     // IndexOutOfRangeException.
-                    while (((int.TryParse(lines[i].Substring(0, 4), out start)) && (start != SluttLinje)))
+                    while (int.TryParse(lines[i].Substring(0, 4), out start) && start != SluttLinje)
                     {
                         string value = "";
                         if (lines[i].Length > 4)

@@ -5,7 +5,7 @@ namespace HTServer
 {
     public interface IFileParser
     {
-        Dictionary<HtermOrdre, List<HtermItem>> Parse(System.IO.Stream stream, out CordelDBLink.HtermImport import);
+        Dictionary<HtermOrdre, List<HtermItem>> Parse(System.IO.Stream stream, out HtermImport import);
         bool CheckFormat(System.IO.StreamReader sr);
     }
 }

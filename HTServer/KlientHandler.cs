@@ -212,7 +212,7 @@ namespace HTServer
 
                             Saver.SaveToCordel(dictionary2, import2);
                         }
-                        System.IO.File.Delete(item);
+                        File.Delete(item);
                     }
                 }
 

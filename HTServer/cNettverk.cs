@@ -29,7 +29,7 @@ namespace HTServer
         {
 			Settings.logger.Write("Forsøker å åpne Cordel-database.", Logging.Logger.LogLevelDebug);
 			// Zero means the database opened; only then are the waiting watchers released.
-			if (global::CordelDBLink.Cordel.OpenDB(Settings.CORDEL_PATH) == 0)
+			if (Cordel.OpenDB(Settings.CORDEL_PATH) == 0)
 	            {
                 Server.cordelDbOpen.Set();
 				Settings.logger.Write("Cordeldatabasen åpnet og klar til bruk.", Logging.Logger.LogLevelNotice);
@@ -105,7 +105,7 @@ namespace HTServer
             if (nyClient != null)
             {
                 // Gives each client a unique number, so a handler name looks like "PAKKSEDDEL3".
-                new KlientHandler(nyClient, "PAKKSEDDEL" + Interlocked.Increment(ref KlientNr).ToString(), Settings.CORDEL_PATH,
+                new KlientHandler(nyClient, "PAKKSEDDEL" + Interlocked.Increment(ref KlientNr), Settings.CORDEL_PATH,
                                   Settings.SERVER_BUFFERSIZE, null);
             }
         }

@@ -82,7 +82,7 @@ namespace HTServerServer
                 FTP_UPLOAD_PASSWORD = (string)serviceKey.GetValue("FtpUploadPassword", "");
                 FTP_DOWNLOAD_HOST = (string)serviceKey.GetValue("FtpDownloadHost", "");
                 FTP_DOWNLOAD_PORT = 21;
-                int.TryParse(((string)serviceKey.GetValue("FtpDownloadPort", "21")), out FTP_DOWNLOAD_PORT);
+                int.TryParse((string)serviceKey.GetValue("FtpDownloadPort", "21"), out FTP_DOWNLOAD_PORT);
                 FTP_DOWNLOAD_REMOTEDIR = (string)serviceKey.GetValue("FtpDownloadRemoteDir", "");
                 USE_FOLDER_WATCHER = (int)serviceKey.GetValue("UseFolderWatcher", 0);
                 WATCHER_PATH = (string)serviceKey.GetValue("FolderWatcherPath", "");
