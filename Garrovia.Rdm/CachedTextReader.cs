@@ -38,7 +38,7 @@ namespace Garrovia.Rdm
             myPosition = 0;
             if (null == reader) throw new ArgumentNullException("reader", "Reader cannot be null");
             myReader = reader;
-            myCachedData = new System.Collections.Generic.List<char>();
+            myCachedData = new List<char>();
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Garrovia.Rdm
     // used for TCP connections
     private Garrovia.Rdm.Util.RdmHostInfo myHostinfo;
 
-    private Garrovia.Rdm.Sql.Rsql mySql;
+    private Rsql mySql;
 
     private RdmTransaction myTransaction;
     private List<RdmCommand> myCommandList;
@@ -303,7 +303,7 @@ namespace Garrovia.Rdm
     {
       if (!mode.Equals("s") && !mode.Equals("x") && !mode.Equals("r"))
       {
-        throw new System.ArgumentException("Invalid open mode");
+        throw new ArgumentException("Invalid open mode");
       }
 
       return mode;
@@ -317,7 +317,7 @@ namespace Garrovia.Rdm
         case '/':
           return dateSeparator;
       }
-      throw new System.ArgumentException("Invalid date separator");
+      throw new ArgumentException("Invalid date separator");
     }
 
     // create a new sql statement object
@@ -407,11 +407,11 @@ namespace Garrovia.Rdm
       return Transaction;
     }
 
-    System.Data.IDbTransaction IDbConnection.BeginTransaction()
+    IDbTransaction IDbConnection.BeginTransaction()
     {
       return BeginTransaction();
     }
-    System.Data.IDbTransaction IDbConnection.BeginTransaction(System.Data.IsolationLevel il)
+    IDbTransaction IDbConnection.BeginTransaction(System.Data.IsolationLevel il)
     {
       return BeginTransaction(il);
     }
@@ -618,7 +618,7 @@ namespace Garrovia.Rdm
       DataRow dr;
 
       DataTable collectionsTable = new DataTable();
-      collectionsTable.Locale = System.Globalization.CultureInfo.InvariantCulture;
+      collectionsTable.Locale = CultureInfo.InvariantCulture;
 
       dc = new DataColumn("CollectionName", Type.GetType("System.String"));
       collectionsTable.Columns.Add(dc);
@@ -1134,7 +1134,7 @@ namespace Garrovia.Rdm
       // The reader is not explicitly closed after Load.
       DbDataReader reader = mySchemaCommand.ExecuteReader();
       DataTable schema = new DataTable();
-      schema.Locale = System.Globalization.CultureInfo.InvariantCulture;
+      schema.Locale = CultureInfo.InvariantCulture;
       schema.Load(reader);
       return schema;
     }
@@ -1193,7 +1193,7 @@ namespace Garrovia.Rdm
       {
         if (myState != value)
         {
-          OnStateChange(new System.Data.StateChangeEventArgs(myState, value));
+          OnStateChange(new StateChangeEventArgs(myState, value));
 
           myState = value;
         }

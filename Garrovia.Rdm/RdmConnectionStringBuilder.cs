@@ -388,7 +388,7 @@ namespace Garrovia.Rdm
             {
                 try
                 {
-                    val = (value as System.IConvertible).ToInt32(System.Globalization.CultureInfo.InvariantCulture);
+                    val = (value as IConvertible).ToInt32(System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch (InvalidCastException)
                 {

@@ -8,7 +8,7 @@ namespace Garrovia.Rdm.Util
 	/// </summary>
 	class NetworkOrderBinaryReader : BinaryReader
 	{
-		public NetworkOrderBinaryReader(System.IO.Stream stream)
+		public NetworkOrderBinaryReader(Stream stream)
 			: base(stream)
 		{
 		}

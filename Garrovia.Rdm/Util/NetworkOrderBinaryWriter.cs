@@ -8,7 +8,7 @@ namespace Garrovia.Rdm.Util
 	/// </summary>
 	class NetworkOrderBinaryWriter : BinaryWriter
 	{
-		public NetworkOrderBinaryWriter(System.IO.Stream stream) : base(stream)
+		public NetworkOrderBinaryWriter(Stream stream) : base(stream)
 		{
 		}
 
