@@ -259,7 +259,7 @@ namespace Garrovia.Rdm {
 			UInt64 rc = mySqlStmt.RowCount;
 			// The 64-bit server count is capped at Int32.MaxValue to fit the return type.
 			if (rc > (UInt64)Int32.MaxValue)
-				rc = (Int32)Int32.MaxValue;
+				rc = Int32.MaxValue;
 			return (Int32)rc;
 		}
 

@@ -40,7 +40,7 @@ namespace Garrovia.Rdm.Util {
 				ulong val = (ulong)dec[i] * 10 + car1;
 				car1 = (uint)(val >> 32);
 				if (car2 > 0){
-					val = (ulong)(val & 0xFFFFFFFF) + car2;
+					val = (val & 0xFFFFFFFF) + car2;
 					car2 = (uint)(val >> 32);
 				}
 				dec[i] = (uint)(val & 0xFFFFFFFF);
