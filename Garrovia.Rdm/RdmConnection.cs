@@ -480,8 +480,7 @@ namespace Garrovia.Rdm
     {
       // The command's constructor registers it with this connection, so Close can notify it and
       // Dispose can close it.
-      RdmCommand dbCommand = new RdmCommand(this);
-      return dbCommand;
+      return new RdmCommand(this);
     }
 
     [ComVisibleAttribute(true)]

@@ -92,8 +92,7 @@ namespace Garrovia.Rdm
 		/// <param name="errCode"> errorcode to be passed</param>
 		private void setState(RsqlErrorCode errCode)
 		{
-			RsqlError error = RsqlErrors.GetError(errCode);
-			myState = error.SqlState;
+			myState = RsqlErrors.GetError(errCode).SqlState;
 		}
 
 		/// <summary>
@@ -103,8 +102,7 @@ namespace Garrovia.Rdm
 		/// <returns>SQL error message</returns>
 		private static string getMessage(RsqlErrorCode errCode)
 		{
-				RsqlError error = RsqlErrors.GetError(errCode);
-			return error.ErrMessage;
+			return RsqlErrors.GetError(errCode).ErrMessage;
 		}
 
 		/// <summary>

@@ -253,8 +253,7 @@ namespace Garrovia.Rdm
 
 		private void removeParameter(int index)
 		{
-			RdmParameter param = myParameters[index];
-			param.Collection = null;
+			myParameters[index].Collection = null;
 			myParameters.RemoveAt(index);
 		}
 

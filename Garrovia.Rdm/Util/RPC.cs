@@ -179,8 +179,7 @@ namespace Garrovia.Rdm.Util
         /// </summary>
         public byte[] ReadBytes()
         {
-            int count = input.ReadInt32();
-            return ReadCountedBytes(count);
+            return ReadCountedBytes(input.ReadInt32());
         }
 
         /// <summary>
@@ -237,8 +236,7 @@ namespace Garrovia.Rdm.Util
         public decimal ReadDecimal()
         {
             // A decimal always takes exactly 37 bytes on the wire, with no length prefix.
-            byte[] bytes = ReadCountedBytes(37);
-            return DecimalConverter.BcdToDecimal(bytes);
+            return DecimalConverter.BcdToDecimal(ReadCountedBytes(37));
         }
 
         /// <summary>
@@ -288,8 +286,7 @@ namespace Garrovia.Rdm.Util
                 return null;
             if (count == 0)
                 return "";
-            byte[] bytes = ReadCountedBytes(count);
-            return utf8.GetString(bytes);
+            return utf8.GetString(ReadCountedBytes(count));
         }
 
         /// <summary>
