@@ -8,8 +8,8 @@ namespace Garrovia.Rdm.Util {
 		/// </summary>
 		private static int toDate(int month, int day, int year) {
 			int date = day;
-			for (int l = 1; l < month; ++l)
-				date += DateTime.DaysInMonth(year, l);
+			for (int m = 1; m < month; ++m)
+				date += DateTime.DaysInMonth(year, m);
 			// Only whole years before this one are counted, hence the decrement before adding 365
 			// per year plus the leap-day corrections.
 			year--;
@@ -47,16 +47,16 @@ namespace Garrovia.Rdm.Util {
 			// 23:59:59.999 instead of rounding to hour 24.
 			time = Math.Min(time + 5, 863999999);
 			// hours 
-			int down = time / 60 / 60 / 1000 / 10;
+			int hour = time / 60 / 60 / 1000 / 10;
 			// minutes
-			int up = (time - down * 60 * 60 * 1000 * 10) / 60 / 1000 / 10;
+			int minute = (time - hour * 60 * 60 * 1000 * 10) / 60 / 1000 / 10;
 			// seconds
-			int second = (time - down * 60 * 60 * 1000 * 10 - up * 60 * 1000 * 10) / 1000 / 10;
+			int second = (time - hour * 60 * 60 * 1000 * 10 - minute * 60 * 1000 * 10) / 1000 / 10;
 			//milliseconds ticks
-			int milliseconds = (time - down * 60 * 60 * 1000 * 10 - up * 60 * 1000 * 10 - second * 1000 * 10) / 10;
+			int milliseconds = (time - hour * 60 * 60 * 1000 * 10 - minute * 60 * 1000 * 10 - second * 1000 * 10) / 10;
 			// Only the time part is meaningful; the date is fixed at 1/1/0001 and the callers take
 			// just the time fields.
-			return new DateTime(1, 1, 1, down, up, second, milliseconds);
+			return new DateTime(1, 1, 1, hour, minute, second, milliseconds);
 		}
 
 		private static int getDate(DateTime date) {
@@ -94,13 +94,13 @@ namespace Garrovia.Rdm.Util {
 		/// <returns>DateTime with date and time</returns>
 		public static DateTime TimestampFromRTimestamp(int date, int time) {
 			// 1. get date
-			DateTime dtImportDate = setDate(date);
+			DateTime datePart = setDate(date);
 
 			//2.get time
-			DateTime dtImportTime = setTime(time);
+			DateTime timePart = setTime(time);
 			// Merges the separately converted parts, because each helper returns a DateTime with
 			// the other half left at its default.
-			return new DateTime(dtImportDate.Year, dtImportDate.Month, dtImportDate.Day, dtImportTime.Hour, dtImportTime.Minute, dtImportTime.Second, dtImportTime.Millisecond);
+			return new DateTime(datePart.Year, datePart.Month, datePart.Day, timePart.Hour, timePart.Minute, timePart.Second, timePart.Millisecond);
 		}
 		/// <summary>
 		/// Converts DateTime to number of days since 1/1/1
