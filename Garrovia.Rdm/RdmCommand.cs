@@ -227,8 +227,8 @@ namespace Garrovia.Rdm {
 
 		private void executeWithParams() {
 			RsqlParameter[] list = new RsqlParameter[Parameters.Count];
-			for (int X = 0; X < Parameters.Count; X++)
-				list[X] = Parameters[X].Parameter;
+			for (int i = 0; i < Parameters.Count; i++)
+				list[i] = Parameters[i].Parameter;
 			mySqlStmt.Execute(list);
 		}
 
@@ -373,10 +373,10 @@ namespace Garrovia.Rdm {
 			}
 		}
 
-		internal RsqlDescriptor DescribeCol(int ii)
+		internal RsqlDescriptor DescribeCol(int col)
 		{
 			_validate();
-			return mySqlStmt.DescribeCol(ii);
+			return mySqlStmt.DescribeCol(col);
 		}
 
 		internal bool MoreResults() {

@@ -335,10 +335,10 @@ namespace Garrovia.Rdm
             string s = value as string;
             if (s != null)
             {
-                string s2 = s.ToLower(System.Globalization.CultureInfo.CurrentCulture);
-                if (s2 == "true" || s2 == "yes" || s2 == "on" || s2 == "1")
+                string lower = s.ToLower(System.Globalization.CultureInfo.CurrentCulture);
+                if (lower == "true" || lower == "yes" || lower == "on" || lower == "1")
                     return true;
-                else if (s2 == "false" || s2 == "no" || s2 == "off" || s2 == "0")
+                else if (lower == "false" || lower == "no" || lower == "off" || lower == "0")
                     return false;
                 else
                     throw new ArgumentException("Invalid bool value (" + s + ")");
