@@ -1170,7 +1170,7 @@ namespace Garrovia.Rdm
     {
       get
       {
-        return "12.0.3579";
+        return Garrovia.Rdm.Util.RdmVersion.Version;
       }
     }
 
