@@ -25,7 +25,7 @@ namespace Garrovia.Rdm.Sql {
     public override Int64 AsInt64() {
       // The date goes in the upper 32 bits and the time is added below it. For example, date 2 and
       // time 5 give 0x0000000200000005.
-      return (Int64)(((Int64)this.ts.Date << 32) + this.ts.Time);
+      return ((Int64)this.ts.Date << 32) + this.ts.Time;
     }
     public override DateTime AsDate() {
       return DateTimeConverter.DateFromRDate(this.ts.Date);
@@ -159,7 +159,7 @@ namespace Garrovia.Rdm.Sql {
       // A null buffer asks the row for the total blob length and copies nothing. The offset and
       // range checks are skipped on this path.
       if (buffer == null) {
-        return myRow.RsqlGetColumnBlob((ushort)this.myColumn, (uint)offset, (byte[])null, (uint)0);
+        return myRow.RsqlGetColumnBlob(this.myColumn, (uint)offset, (byte[])null, (uint)0);
       }
       if (offset < 0) {
         throw new ArgumentException("Invalid offset supplied", "offset");
@@ -182,8 +182,8 @@ namespace Garrovia.Rdm.Sql {
       // The native call fills a temporary array. At most the remaining room in the caller's buffer
       // is then copied from it.
       byte [] destination = new byte[length];
-      uint rc = myRow.RsqlGetColumnBlob((ushort)this.myColumn, 
-          (uint)offset, (byte[])destination, (uint)length);
+      uint rc = myRow.RsqlGetColumnBlob(this.myColumn, 
+          (uint)offset, destination, (uint)length);
       if (rc > 0) {
         Array.Copy(destination, 0, buffer, bufferOffset, Math.Min((int)rc, buffer.Length - bufferOffset));
       }
@@ -302,8 +302,8 @@ namespace Garrovia.Rdm.Sql {
       // dropped from both the copy and the returned count. For example, with length 10, a reply of
       // 11 ending in 0 copies and returns 10.
       char [] destination = new char[(length + 1)];
-      uint rc = myRow.RsqlGetColumnWClob((ushort)this.myColumn, 
-          (uint)offset, (char[])destination, (uint)(length + 1));
+      uint rc = myRow.RsqlGetColumnWClob(this.myColumn, 
+          (uint)offset, destination, (uint)(length + 1));
       if (rc > 0) {
         int r = Math.Min((int)rc, destination.Length);
         if (destination[r - 1] == 0) {
@@ -328,7 +328,7 @@ namespace Garrovia.Rdm.Sql {
       this.data = data;
     }
     public override string AsString() {
-      return BinaryConverter.ConvertToString((sbyte)data);
+      return BinaryConverter.ConvertToString(data);
     }
     public override byte [] AsBytes() {
       byte [] rval = new byte[1];
@@ -341,7 +341,7 @@ namespace Garrovia.Rdm.Sql {
       return BitConverter.ToBoolean(this.AsBytes(), 0);
     }
     public override sbyte AsSByte() { 
-      return (sbyte)data;
+      return data;
     }
     public override short AsInt16() { 
       return (short)data;

@@ -51,7 +51,7 @@ namespace Garrovia.Rdm.Sql
 
     public override long AsInt64()
     {
-      return (long)data;
+      return data;
     }
 
     public override float AsSingle()

@@ -284,7 +284,7 @@ namespace Garrovia.Rdm.Sql {
         // The first pass passes no buffers, only to learn the name length. The name is read in a
         // second pass into a buffer of that size.
         status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, 
-            (Int16)ColumnNumber, System.IntPtr.Zero, 0, out nameLen, 
+            ColumnNumber, System.IntPtr.Zero, 0, out nameLen, 
             System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
@@ -294,7 +294,7 @@ namespace Garrovia.Rdm.Sql {
       // that whole size is passed, as in RsqlGetTableName.
       name = new StringBuilder(nameLen + 1);
       lock (this.Statement.Rsql) {
-        status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, (Int16)ColumnNumber, 
+        status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, ColumnNumber, 
             name, (ushort)(nameLen + 1), System.IntPtr.Zero, out s1, out s2, out s3, out iscale, out inull);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
@@ -318,7 +318,7 @@ namespace Garrovia.Rdm.Sql {
       // length + 1 passed as the buffer size.
       lock (this.Statement.Rsql) {
         status = NativeMethods.rsqlGetTableName((System.IntPtr)(long)this.Statement.Handle, 
-            (System.Int16)this.ColumnNumber,
+            this.ColumnNumber,
             System.IntPtr.Zero, 0, out dbLen, System.IntPtr.Zero, 0, out tableLen);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
@@ -330,7 +330,7 @@ namespace Garrovia.Rdm.Sql {
       
       lock (this.Statement.Rsql) {
         status = NativeMethods.rsqlGetTableName((System.IntPtr)(long)this.Statement.Handle, 
-            (System.Int16)this.ColumnNumber, 
+            this.ColumnNumber, 
             db, (ushort)(dbLen + 1), System.IntPtr.Zero, 
             table, (ushort)(tableLen + 1), System.IntPtr.Zero);
       }

@@ -510,8 +510,7 @@ namespace Garrovia.Rdm.Sql
           rpc.WriteUInt64 (Handle);
           rpc.WriteString (parameter.ParameterName);
           rpc.WriteUInt16 (parameterNumber);
-          // The date value is narrowed to a 32-bit integer before sending.
-          rpc.WriteInt32 ((int)parameter.AsDate ());
+          rpc.WriteInt32 (parameter.AsDate ());
           rpc.Flush ();
           e = rpc.ReadErrorCode ();
         } // lock
@@ -537,7 +536,7 @@ namespace Garrovia.Rdm.Sql
           rpc.WriteUInt64 (Handle);
           rpc.WriteString (parameter.ParameterName);
           rpc.WriteUInt16 (parameterNumber);
-          rpc.WriteInt32 ((int)parameter.AsTime ());
+          rpc.WriteInt32 (parameter.AsTime ());
           rpc.Flush ();
           e = rpc.ReadErrorCode ();
         } // lock
@@ -556,9 +555,9 @@ namespace Garrovia.Rdm.Sql
     {
       try
       {
-        // The value is read and cast before taking the lock, so a failed cast never leaves a
+        // The value is read before taking the lock, so a failed conversion never leaves a
         // half-written request on the channel.
-        TimestampVal ts = (TimestampVal)parameter.AsTimestamp ();
+        TimestampVal ts = parameter.AsTimestamp ();
         RsqlErrorCode e;
         lock (rpc)
         {
@@ -568,8 +567,8 @@ namespace Garrovia.Rdm.Sql
           rpc.WriteUInt16 (parameterNumber);
           // Date goes first and time second, each as a 32-bit integer. The server reads them in
           // this order.
-          rpc.WriteInt32 ((int)ts.Date);
-          rpc.WriteInt32 ((int)ts.Time);
+          rpc.WriteInt32 (ts.Date);
+          rpc.WriteInt32 (ts.Time);
           rpc.Flush ();
           e = rpc.ReadErrorCode ();
         } // lock
@@ -588,9 +587,9 @@ namespace Garrovia.Rdm.Sql
     {
       try
       {
-        // The Guid is passed through RsqlConvertGuid and cast outside the lock, for the same
+        // The Guid is read and passed through RsqlConvertGuid outside the lock, for the same
         // reason as the timestamp.
-        Guid guidVal = (Guid)RsqlConvertGuid ((Guid)parameter.AsGuid ());
+        Guid guidVal = RsqlConvertGuid (parameter.AsGuid ());
         RsqlErrorCode e;
         lock (rpc)
         {
@@ -617,8 +616,8 @@ namespace Garrovia.Rdm.Sql
     {
       try
       {
-        // The cast is done before locking, so a bad value throws without touching the channel.
-        decimal decimalVal = (decimal)parameter.AsDecimal ();
+        // The value is read before locking, so a bad value throws without touching the channel.
+        decimal decimalVal = parameter.AsDecimal ();
         RsqlErrorCode e;
         lock (rpc)
         {
