@@ -69,13 +69,13 @@ namespace Garrovia.Rdm.Sql
         private void _Dispose()
         {
             // Free the connection if this object isn't already disposed.
-            if (Handle != 0)
+            if (Handle != InvalidHandle)
             {
                 // Handle is cleared before the native free, so a second _Dispose call, from
                 // Dispose and then the finalizer or twice from Dispose, sees zero and never frees
                 // the connection again.
                 IntPtr connPtr = new IntPtr((long)Handle);
-                Handle = 0;
+                Handle = InvalidHandle;
                 // The free result is ignored here, unlike RsqlFreeConn, so disposal and
                 // finalization never throw.
                 NativeMethods.rsqlFreeConn(connPtr);

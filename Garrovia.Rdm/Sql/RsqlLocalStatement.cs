@@ -52,10 +52,10 @@ namespace Garrovia.Rdm.Sql
     /// </summary>
     private void _Dispose()
     {
-      if (Handle != 0)
+      if (Handle != Rsql.InvalidHandle)
       {
         IntPtr intHandle = (IntPtr)Handle;
-        Handle = 0;
+        Handle = Rsql.InvalidHandle;
         // Every native call takes the lock on the owning Rsql object, so statements that share one
         // connection never enter the native library at the same time.
         lock (Rsql)
@@ -106,7 +106,7 @@ namespace Garrovia.Rdm.Sql
       {
         rc = NativeMethods.rsqlFreeStmt(ref intHandle);
       }
-      Handle = 0;
+      Handle = Rsql.InvalidHandle;
       if (rc != RsqlErrorCode.errSUCCESS)
         throw new RdmException(rc, "rsqlFreeStmt");
     }
