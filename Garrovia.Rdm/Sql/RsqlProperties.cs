@@ -274,8 +274,8 @@ namespace Garrovia.Rdm.Sql {
     }
     protected override void RsqlGetColDescr() {
       UInt16 nameLen;
-      SqlType s1;
-      Int16 s2, s3, iscale, inull;
+      SqlType columnType;
+      Int16 width, precision, scale, nullable;
       StringBuilder name;
       RsqlErrorCode status;
       // Every native call holds the lock on Statement.Rsql, so calls made through the same Rsql
@@ -295,19 +295,19 @@ namespace Garrovia.Rdm.Sql {
       name = new StringBuilder(nameLen + 1);
       lock (this.Statement.Rsql) {
         status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, ColumnNumber, 
-            name, (ushort)(nameLen + 1), System.IntPtr.Zero, out s1, out s2, out s3, out iscale, out inull);
+            name, (ushort)(nameLen + 1), System.IntPtr.Zero, out columnType, out width, out precision, out scale, out nullable);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
       }
       this.ColumnName = name.ToString();
-      this.ColumnType = s1;
+      this.ColumnType = columnType;
 
-      this.Width = s2;
-      this.Precision = s3;
-      this.Scale = iscale;
+      this.Width = width;
+      this.Precision = precision;
+      this.Scale = scale;
       // The engine reports nullability as an integer, and any nonzero value means nullable.
-      this.Nullable = (inull != 0) ? true : false;
+      this.Nullable = (nullable != 0) ? true : false;
     }
     protected override void RsqlGetTableName() {
       RsqlErrorCode status;
