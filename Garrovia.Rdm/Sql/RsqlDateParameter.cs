@@ -14,7 +14,7 @@ namespace Garrovia.Rdm.Sql
 		{
 			this.AssignMethod = new AssignMethod(stmt.AssignDateParam);
 			this.date = date;
-			this.i = DateTimeConverter.RDateFromDate(date);
+			this.rDate = DateTimeConverter.RDateFromDate(date);
 		}
 
 		public override string AsString()
@@ -25,32 +25,32 @@ namespace Garrovia.Rdm.Sql
 
 		public override byte[] AsBytes()
 		{
-			return BitConverter.GetBytes(this.i);
+			return BitConverter.GetBytes(this.rDate);
 		}
 
 		public override int AsInt32()
 		{
-			return this.i;
+			return this.rDate;
 		}
 
 		public override long AsInt64()
 		{
-			return (long)this.i;
+			return (long)this.rDate;
 		}
 
 		public override int AsDate()
 		{
-			return this.i;
+			return this.rDate;
 		}
 
 		public override TimestampVal AsTimestamp()
 		{
 			// Timestamp made from the date value with a zero second component.
-			return new TimestampVal(this.i, 0);
+			return new TimestampVal(this.rDate, 0);
 		}
 
 		// Members
-		private int i;
+		private int rDate;
 		private DateTime date;
 	}
 }

@@ -14,7 +14,7 @@ namespace Garrovia.Rdm.Sql
     /// The time value is worked out once, in the constructor, and every numeric and byte accessor
     /// returns that same value.
     /// </summary>
-    private int i;
+    private int rTime;
     private DateTime time;
 
     #endregion
@@ -34,7 +34,7 @@ namespace Garrovia.Rdm.Sql
 	{
       this.AssignMethod = new AssignMethod(stmt.AssignTimeParam);
       this.time = time;
-      i = DateTimeConverter.RTimeFromTime(time);
+      rTime = DateTimeConverter.RTimeFromTime(time);
     }
 
     #endregion
@@ -53,28 +53,28 @@ namespace Garrovia.Rdm.Sql
     /// <returns>The input value of the parameter as an array of bytes.</returns>
     public override byte[] AsBytes()
     {
-      return BitConverter.GetBytes(this.i);
+      return BitConverter.GetBytes(this.rTime);
     }
 
     /// <summary>Convert the input value to an Int32 (Java int) data type.</summary>
     /// <returns>The input value converted to Int32 (Java int) data type.</returns>
     public override Int32 AsInt32()
     {
-      return this.i;
+      return this.rTime;
     }
 
     /// <summary>Convert the input value to an Int64 (Java long) data type.</summary>
     /// <returns>The input value converted to Int64 (Java long) data type.</returns>
     public override Int64 AsInt64()
     {
-      return this.i;
+      return this.rTime;
     }
 
     /// <summary>Convert the input value to an Int32 (Java int) data type.</summary>
     /// <returns>The input value converted to Int32 (Java int) data type.</returns>
 	public override Int32 AsTime()
     {
-      return i;
+      return rTime;
     }
 
     /// <summary>Convert the input value a TimestampVal data type</summary>
@@ -82,7 +82,7 @@ namespace Garrovia.Rdm.Sql
     public override TimestampVal AsTimestamp()
     {
       // Used as a timestamp, the date part is zero and only the time of day is kept.
-      return new TimestampVal(0, i);
+      return new TimestampVal(0, rTime);
     }
     #endregion
   }
