@@ -130,26 +130,26 @@ namespace Garrovia.Rdm.Sql
 				throw new System.ArgumentOutOfRangeException("length", "length is too large");
 			}
 
-			UInt32 length2;
+			UInt32 returnedLength;
 			// One extra slot leaves room for the terminator the engine may write.
 			char[] temp = new char[length + 1];
 
-			length2 = myRow.RsqlGetColumnClob(myColumn, (uint)offset, temp, (uint)(length + 1));
+			returnedLength = myRow.RsqlGetColumnClob(myColumn, (uint)offset, temp, (uint)(length + 1));
 
-			if (length2 > 0)
+			if (returnedLength > 0)
 			{
-				int len = Math.Min((int)length2, temp.Length);
+				int len = Math.Min((int)returnedLength, temp.Length);
 
 				// A trailing NUL is dropped from both the copy and the count. If the engine
 				// reports more than fits, the count is still lowered by one.
 				if (temp[len-1] == 0)
 				{
 					len--;
-					length2--;
+					returnedLength--;
 				}
-				else if (length2 > temp.Length)
+				else if (returnedLength > temp.Length)
 				{
-					length2--;
+					returnedLength--;
 				}
 
 				if (len > 0)
@@ -157,7 +157,7 @@ namespace Garrovia.Rdm.Sql
 					Array.Copy(temp, 0, buffer, bufferOffset, Math.Min(len, buffer.Length - bufferOffset));
 				}
 			}
-			return (long)length2;
+			return (long)returnedLength;
 		}
 	}
 }

@@ -545,16 +545,16 @@ namespace Garrovia.Rdm.Sql
 		///////////////
 		internal override UInt32 RsqlGetColumnClob(UInt16 column, UInt32 offset, char[] data, UInt32 length)
 		{
-			// length2 starts as the buffer size and comes back from the engine. The count copied
+			// engineLength starts as the buffer size and comes back from the engine. The count copied
 			// is the smallest of the request, the engine's count and the characters in the
 			// builder, so a mismatch cannot overrun data.
-			UInt32 length2 = length;
-			StringBuilder buff = new StringBuilder((int)length2);
+			UInt32 engineLength = length;
+			StringBuilder buff = new StringBuilder((int)engineLength);
 			RsqlErrorCode rc;
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref length2);
+				rc = NativeMethods.rsqlGetColumnClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref engineLength);
 			}
 			if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
 			{
@@ -562,24 +562,24 @@ namespace Garrovia.Rdm.Sql
 			}
 
 			char[] temp = buff.ToString().ToCharArray();
-			int length3 = Math.Min(Math.Min((int)length, (int)length2), temp.Length);
+			int copyLength = Math.Min(Math.Min((int)length, (int)engineLength), temp.Length);
 
-			Array.Copy(temp, data, length3);
+			Array.Copy(temp, data, copyLength);
 
-			return (UInt32)length3;
+			return (UInt32)copyLength;
 		}
 
 		///////////////
 		internal override UInt32 RsqlGetColumnWClob(UInt16 column, UInt32 offset, char[] data, UInt32 length)
 		{
 			// Same bounded copy as RsqlGetColumnClob, using the wide-character native call.
-			UInt32 length2 = length;
-			StringBuilder buff = new StringBuilder((int)length2);
+			UInt32 engineLength = length;
+			StringBuilder buff = new StringBuilder((int)engineLength);
 			RsqlErrorCode rc;
 
 			lock (Statement.Rsql)
 			{
-				rc = NativeMethods.rsqlGetColumnWClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref length2);
+				rc = NativeMethods.rsqlGetColumnWClob(new IntPtr((long)Statement.Handle), column, offset, buff, ref engineLength);
 			}
 			if (rc != RsqlErrorCode.errSUCCESS && rc != RsqlErrorCode.errNOMOREDATA)
 			{
@@ -587,11 +587,11 @@ namespace Garrovia.Rdm.Sql
 			}
 
 			char[] temp = buff.ToString().ToCharArray();
-			int length3 = Math.Min(Math.Min((int)length, (int)length2), temp.Length);
+			int copyLength = Math.Min(Math.Min((int)length, (int)engineLength), temp.Length);
 
-			Array.Copy(temp, data, length3);
+			Array.Copy(temp, data, copyLength);
 
-			return (UInt32)length3;
+			return (UInt32)copyLength;
 		}
 	}
 }
