@@ -116,7 +116,7 @@ namespace Garrovia.Rdm.Sql {
       return BinaryConverter.ConvertToString(this.AsBytes());
     }
     public override byte [] AsBytes() {
-      byte [] out1 = new byte[0];
+      byte [] result = new byte[0];
       byte [] dest = new byte[1024];
       long len;
       while (true) {
@@ -124,13 +124,13 @@ namespace Garrovia.Rdm.Sql {
         // blob, or once the offset reaches a positive maximum.
         len = GetBytes(myOffset, dest, 0, dest.Length);
         if (len == 0) break;
-        byte [] out2 = new byte[out1.Length + len];
-        System.Array.Copy(out1, out2, out1.Length);
-        System.Array.Copy(dest, 0, out2, out1.Length, len);
-        out1 = out2;
+        byte [] newResult = new byte[result.Length + len];
+        System.Array.Copy(result, newResult, result.Length);
+        System.Array.Copy(dest, 0, newResult, result.Length, len);
+        result = newResult;
         myOffset += (uint)len;
       }
-      return out1;
+      return result;
     }
     public override Guid AsGuid() {
       byte [] buf = this.AsBytes();
@@ -224,19 +224,19 @@ namespace Garrovia.Rdm.Sql {
       return rval[0];
     }
     public override char [] AsChars() {
-      char [] out1 = new char[0];
+      char [] result = new char[0];
       char [] dest = new char[1024];
       long len;
       while (true) {
         len = GetChars(myOffset, dest, 0, dest.Length);
         if (len == 0) break;
-        char [] out2 = new char[out1.Length + len];
-        System.Array.Copy(out1, out2, out1.Length);
-        System.Array.Copy(dest, 0, out2, out1.Length, len);
-        out1 = out2;
+        char [] newResult = new char[result.Length + len];
+        System.Array.Copy(result, newResult, result.Length);
+        System.Array.Copy(dest, 0, newResult, result.Length, len);
+        result = newResult;
         myOffset += (uint)len;
       }
-      return out1;
+      return result;
     }
     public override Int16 AsInt16() {
       return Int16.Parse(this.AsString(), CultureInfo.CurrentCulture);
