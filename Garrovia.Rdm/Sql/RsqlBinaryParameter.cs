@@ -32,7 +32,7 @@ namespace Garrovia.Rdm.Sql {
 
         public override string AsString()
         {
-            return Garrovia.Rdm.Util.BinaryConverter.ConvertToString(myArray);
+            return BinaryConverter.ConvertToString(myArray);
         }
 
         public override Byte[] AsBytes() {

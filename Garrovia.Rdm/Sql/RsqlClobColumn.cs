@@ -30,7 +30,7 @@ namespace Garrovia.Rdm.Sql
 			char[] buff = new char[1];
 			if (GetChars(0, buff, 0, 1) < 1)
 			{
-				throw new System.InvalidCastException();
+				throw new InvalidCastException();
 			}
 			return buff[0];
 		}
@@ -97,19 +97,19 @@ namespace Garrovia.Rdm.Sql
 		{
 			if (buffer == null)
 			{
-				throw new System.ArgumentNullException("buffer", "Invalid null buffer");
+				throw new ArgumentNullException("buffer", "Invalid null buffer");
 			}
 			if (offset < 0)
 			{
-				throw new System.ArgumentException("Invalid offset supplied", "offset");
+				throw new ArgumentException("Invalid offset supplied", "offset");
 			}
 			if (bufferOffset < 0 || (bufferOffset + length) > buffer.Length)
 			{
-				throw new System.ArgumentOutOfRangeException("bufferOffset", "invalid range");
+				throw new ArgumentOutOfRangeException("bufferOffset", "invalid range");
 			}
 			if (length < 0)
 			{
-				throw new System.ArgumentOutOfRangeException("length", "invalid negative length");
+				throw new ArgumentOutOfRangeException("length", "invalid negative length");
 			}
 			// A positive myMaximum caps how much can be read: offsets at or beyond it give 0, and
 			// longer requests are cut to fit within it.
@@ -125,9 +125,9 @@ namespace Garrovia.Rdm.Sql
 				}
 			}
 
-			if (length == System.Int32.MaxValue)
+			if (length == Int32.MaxValue)
 			{
-				throw new System.ArgumentOutOfRangeException("length", "length is too large");
+				throw new ArgumentOutOfRangeException("length", "length is too large");
 			}
 
 			UInt32 returnedLength;

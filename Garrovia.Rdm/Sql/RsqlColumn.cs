@@ -17,8 +17,8 @@ namespace Garrovia.Rdm.Sql {
     public override byte [] AsBytes() {
       // Same 8-byte date-then-time layout as RsqlTimestampParameter.AsBytes.
       byte [] rval = new byte[2 * sizeof(Int32)];
-      System.Array.Copy(BitConverter.GetBytes(this.ts.Date), 0, rval, 0, sizeof(Int32));
-      System.Array.Copy(BitConverter.GetBytes(this.ts.Time), 0, rval, sizeof(Int32), sizeof(Int32));
+      Array.Copy(BitConverter.GetBytes(this.ts.Date), 0, rval, 0, sizeof(Int32));
+      Array.Copy(BitConverter.GetBytes(this.ts.Time), 0, rval, sizeof(Int32), sizeof(Int32));
 
       return rval;
     }
@@ -125,8 +125,8 @@ namespace Garrovia.Rdm.Sql {
         len = GetBytes(myOffset, dest, 0, dest.Length);
         if (len == 0) break;
         byte [] newResult = new byte[result.Length + len];
-        System.Array.Copy(result, newResult, result.Length);
-        System.Array.Copy(dest, 0, newResult, result.Length, len);
+        Array.Copy(result, newResult, result.Length);
+        Array.Copy(dest, 0, newResult, result.Length, len);
         result = newResult;
         myOffset += (uint)len;
       }
@@ -231,8 +231,8 @@ namespace Garrovia.Rdm.Sql {
         len = GetChars(myOffset, dest, 0, dest.Length);
         if (len == 0) break;
         char [] newResult = new char[result.Length + len];
-        System.Array.Copy(result, newResult, result.Length);
-        System.Array.Copy(dest, 0, newResult, result.Length, len);
+        Array.Copy(result, newResult, result.Length);
+        Array.Copy(dest, 0, newResult, result.Length, len);
         result = newResult;
         myOffset += (uint)len;
       }

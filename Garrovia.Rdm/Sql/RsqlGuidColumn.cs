@@ -7,13 +7,13 @@ namespace Garrovia.Rdm.Sql
   /// </summary>
   public class RsqlGuidColumn : RsqlColumn
   {
-    private System.Guid data;
+    private Guid data;
 
     /// <summary>
     /// Instantiate a new RsqlGuidColumn.</summary>
     /// <param name="data">
     /// The data value.</param>
-    public RsqlGuidColumn(System.Guid data)
+    public RsqlGuidColumn(Guid data)
     {
       this.data = data;
     }

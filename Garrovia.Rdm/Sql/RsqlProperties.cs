@@ -283,9 +283,9 @@ namespace Garrovia.Rdm.Sql {
       lock (this.Statement.Rsql) {
         // The first pass passes no buffers, only to learn the name length. The name is read in a
         // second pass into a buffer of that size.
-        status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, 
-            ColumnNumber, System.IntPtr.Zero, 0, out nameLen, 
-            System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero, System.IntPtr.Zero);
+        status = NativeMethods.rsqlGetColDescr((IntPtr)(long)this.Statement.Handle, 
+            ColumnNumber, IntPtr.Zero, 0, out nameLen, 
+            IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
@@ -294,8 +294,8 @@ namespace Garrovia.Rdm.Sql {
       // that whole size is passed, as in RsqlGetTableName.
       name = new StringBuilder(nameLen + 1);
       lock (this.Statement.Rsql) {
-        status = NativeMethods.rsqlGetColDescr((System.IntPtr)(long)this.Statement.Handle, ColumnNumber, 
-            name, (ushort)(nameLen + 1), System.IntPtr.Zero, out columnType, out width, out precision, out scale, out nullable);
+        status = NativeMethods.rsqlGetColDescr((IntPtr)(long)this.Statement.Handle, ColumnNumber, 
+            name, (ushort)(nameLen + 1), IntPtr.Zero, out columnType, out width, out precision, out scale, out nullable);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
@@ -317,9 +317,9 @@ namespace Garrovia.Rdm.Sql {
       // Same two-pass pattern. Lengths come first, then buffers sized length + 1, with the same
       // length + 1 passed as the buffer size.
       lock (this.Statement.Rsql) {
-        status = NativeMethods.rsqlGetTableName((System.IntPtr)(long)this.Statement.Handle, 
+        status = NativeMethods.rsqlGetTableName((IntPtr)(long)this.Statement.Handle, 
             this.ColumnNumber,
-            System.IntPtr.Zero, 0, out dbLen, System.IntPtr.Zero, 0, out tableLen);
+            IntPtr.Zero, 0, out dbLen, IntPtr.Zero, 0, out tableLen);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetColDescr");
@@ -329,10 +329,10 @@ namespace Garrovia.Rdm.Sql {
       table = new StringBuilder(tableLen + 1);
       
       lock (this.Statement.Rsql) {
-        status = NativeMethods.rsqlGetTableName((System.IntPtr)(long)this.Statement.Handle, 
+        status = NativeMethods.rsqlGetTableName((IntPtr)(long)this.Statement.Handle, 
             this.ColumnNumber, 
-            db, (ushort)(dbLen + 1), System.IntPtr.Zero, 
-            table, (ushort)(tableLen + 1), System.IntPtr.Zero);
+            db, (ushort)(dbLen + 1), IntPtr.Zero, 
+            table, (ushort)(tableLen + 1), IntPtr.Zero);
       }
       if (status != RsqlErrorCode.errSUCCESS) {
         throw new RdmException(status, "rsqlGetTableName");
@@ -635,8 +635,8 @@ namespace Garrovia.Rdm.Sql {
       // Layout is 8 bytes: the date Int32, then the time Int32, each in machine byte order. This
       // matches RsqlTimestampColumn.AsBytes.
       byte [] rval = new byte[2 * sizeof(Int32)];
-      System.Buffer.BlockCopy(BitConverter.GetBytes(this.ts.Date), 0, rval, 0, sizeof(Int32));
-      System.Buffer.BlockCopy(BitConverter.GetBytes(this.ts.Time), 0, rval, sizeof(Int32), sizeof(Int32));
+      Buffer.BlockCopy(BitConverter.GetBytes(this.ts.Date), 0, rval, 0, sizeof(Int32));
+      Buffer.BlockCopy(BitConverter.GetBytes(this.ts.Time), 0, rval, sizeof(Int32), sizeof(Int32));
       return rval;
     }
     public override Int32 AsDate() {

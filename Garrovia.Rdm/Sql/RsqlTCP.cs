@@ -15,7 +15,7 @@ namespace Garrovia.Rdm.Sql
     public sealed class RsqlTCP : Rsql, IDisposable
     {
         // datasource
-        private Util.RPC rpc;
+        private RPC rpc;
 
         public RsqlTCP(RdmHostInfo hostInfo, string databaseName, String openMode)
         {
@@ -23,7 +23,7 @@ namespace Garrovia.Rdm.Sql
             {
                 // A socket failure while the channel is being set up is reported as a
                 // communication error, the same as an I/O failure in later calls.
-                rpc = new Util.RPC(hostInfo);
+                rpc = new RPC(hostInfo);
             }
             catch (SocketException e)
             {
