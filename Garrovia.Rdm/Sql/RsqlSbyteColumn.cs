@@ -27,8 +27,7 @@ namespace Garrovia.Rdm.Sql
     public override byte[] AsBytes()
     {
       // Keeps the two's-complement bit pattern; for example, -1 gives 0xFF.
-      byte[] bytes = { (byte)data };
-      return bytes;
+      return new byte[] { (byte)data };
     }
 
     public override bool AsBoolean()

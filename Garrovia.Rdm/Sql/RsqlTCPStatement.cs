@@ -857,8 +857,7 @@ namespace Garrovia.Rdm.Sql
           if (e != RsqlErrorCode.errSUCCESS && e != RsqlErrorCode.errTRUNCATE) {
             throw new RdmException (e, "rsqlGetErrorInfo");
           }
-          String errInfo = rpc.ReadString ();
-          return errInfo;
+          return rpc.ReadString ();
         } // lock
       }
       catch (System.IO.IOException e) {
