@@ -33,7 +33,7 @@ namespace Garrovia.Rdm.Sql
 
     #endregion
 
-    #region RsqlDatum implementation
+    #region RsqlParameter implementation
     /// <summary>
     /// Returns the input value of the parameter as a string.
     /// </summary>

@@ -92,7 +92,7 @@ namespace Garrovia.Rdm.Sql
             }
         }
 
-        #region RsqlBase members
+        #region Rsql members
 
         protected override void RsqlAllocConn()
         {

@@ -505,7 +505,7 @@ namespace Garrovia.Rdm.Sql
 
 			lock (Statement.Rsql)
 			{
-				// The column count is only used on errNONE or errTRUNCATE. errNOMOREDATA ends the
+				// The column count is only used on errSUCCESS or errTRUNCATE. errNOMOREDATA ends the
 				// rows without an exception, and the caller gets the code back to see which case
 				// happened.
 				rc = NativeMethods.rsqlFetch(new IntPtr((long)Statement.Handle), IntPtr.Zero, out nCols);

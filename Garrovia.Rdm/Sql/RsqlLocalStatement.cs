@@ -2,7 +2,7 @@ namespace Garrovia.Rdm.Sql
 {
   using System;
 
-  #region RsqlStatement
+  #region RsqlLocalStatement
 
   /// <summary>
   /// Rdm SQL statement class</summary>
@@ -14,7 +14,7 @@ namespace Garrovia.Rdm.Sql
     #region Constructors
 
     /// <summary>
-    /// The RsqlStatement constructor.</summary>
+    /// The RsqlLocalStatement constructor.</summary>
     /// <param name="sql">
     /// The Rsql object that uses this statement</param>
     public RsqlLocalStatement(RsqlLocal sql)
