@@ -210,9 +210,9 @@ namespace HTServer.Tests
             serving.Start();
             try
             {
-                using (var server = new RunningServer(c => { c.UseHttpWathcer = true; c.HttpWatcherUrl = "http://127.0.0.1:" + port + "/orders"; }))
+                using (var server = new RunningServer(c => { c.UseHttpWathcer = true; c.HttpWatcherUrl = "http://127.0.0.1:" + port + "/orders"; c.HttpWatcherInterval = "2000"; }))
                 {
-                    RunningServer.Wait(() => requests >= 3, 15);
+                    RunningServer.Wait(() => requests >= 3);
                     RunningServer.Wait(() => server.Count("select count(*) from htermitem where varenr = 'V-HTTP'") == 1);
                     Assert.Empty(Directory.GetFiles(Path.Combine(RunningServer.Data, "Tmp")));
                 }
